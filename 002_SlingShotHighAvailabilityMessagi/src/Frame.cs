@@ -1,0 +1,20 @@
+/*
+ * Base of all frames, carrying the Type tag that derived constructors set; left unset, it reads
+ * FrameType.Unknown.
+ */
+using System;
+
+namespace SlingShot.HighAvailabilityMessaging.MessagingTypes
+{
+    public class Frame
+    {
+        public FrameType Type;
+
+        public override string ToString()
+        {
+            var assemblyInfo = string.Format("Frame Base Class!");
+
+            return assemblyInfo;
+        }
+    }
+}

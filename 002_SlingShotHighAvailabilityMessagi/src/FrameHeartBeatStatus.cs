@@ -1,0 +1,23 @@
+/*
+ * Liveness signal with no payload; its constructor sets the type, and its log text is just that
+ * type.
+ */
+using System;
+
+namespace SlingShot.HighAvailabilityMessaging.MessagingTypes
+{
+    public class FrameHeartBeatStatus : Frame
+    {
+        public FrameHeartBeatStatus()
+        {
+            Type = FrameType.HeartBeatStatus;
+        }
+
+        public override string ToString()
+        {
+            var assemblyInfo = string.Format("FrameType: {0}", Type.ToString());
+
+            return assemblyInfo;
+        }
+    }
+}

@@ -1,0 +1,26 @@
+/*
+ * Frame stamped with the local clock time at construction; the public setter lets that time be
+ * replaced afterwards.
+ */
+using System;
+
+namespace SlingShot.HighAvailabilityMessaging.MessagingTypes
+{
+    public class FrameTimestamp : Frame
+    {
+        public FrameTimestamp()
+        {
+            TimeStamp = DateTime.Now;
+            Type = FrameType.TimeStamp;
+        }
+
+        public override string ToString()
+        {
+            var assemblyInfo = string.Format("Frame.Timestamp: {0}", TimeStamp);
+
+            return assemblyInfo;
+        }
+
+        public DateTime TimeStamp { get; set; }
+    }
+}

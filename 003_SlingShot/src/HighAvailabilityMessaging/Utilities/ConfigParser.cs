@@ -1,0 +1,194 @@
+/*
+ * Exposes typed getters over a string key/value settings map. Each getter looks its key up through
+ * GetConfigValue, which turns a missing key into a ConfigKeyNotFound that names the key. Nothing
+ * is cached: every property reads whatever dictionary is held at that moment, so a map swapped in
+ * by UpdateConfig takes effect on the next access. Numeric settings are parsed on every read, so a
+ * bad value fails where it is used, not at construction.
+ */
+using System;
+using System.Collections.Generic;
+
+namespace SlingShot.HighAvailabilityMessaging.Utilities
+{
+    /// <summary>
+    /// Thrown by GetConfigValue in place of KeyNotFoundException, so callers see which required key
+    /// is absent.
+    /// </summary>
+    public class ConfigKeyNotFound : Exception
+    {
+        public ConfigKeyNotFound() { }
+        public ConfigKeyNotFound(string message)
+            : base(message) { }
+    }
+
+    public class ConfigParser
+    {
+        /// <summary>
+        /// Holds the caller's dictionary itself, not a copy, so later edits the caller makes to it
+        /// are seen here.
+        /// </summary>
+        Dictionary<string, string> config;
+
+        public ConfigParser(Dictionary<string, string> config)
+        {
+            UpdateConfig(config);
+        }
+
+        public string DropBoxDirectory
+        {
+            get
+            {
+                string result = GetConfigValue("DropBoxDir");
+                return result;
+            }
+        }
+
+        public string ExchangeName
+        {
+            get
+            {
+                string result = GetConfigValue("ExchangeName");
+                return result;
+            }
+        }
+
+        public string DeviceName
+        {
+            get
+            {
+                string result = GetConfigValue("DeviceName");
+                return result;
+            }
+        }
+
+        public string BrokerHostName
+        {
+            get
+            {
+                string result = GetConfigValue("BrokerHostName");
+                return result;
+            }
+        }
+
+        public int BrokerHostPort
+        {
+            get
+            {
+                // Convert.ToInt32 returns 0 for a null value and throws FormatException or
+                // OverflowException for text that is not a 32-bit integer. For example, "5672"
+                // gives 5672 and "abc" throws.
+                int result = Convert.ToInt32(GetConfigValue("BrokerHostPort"));
+                return result;
+            }
+        }
+
+        public string BrokerUsername
+        {
+            get
+            {
+                string result = GetConfigValue("BrokerUsername");
+                return result;
+            }
+        }
+
+        public string BrokerPassword
+        {
+            get
+            {
+                string result = GetConfigValue("BrokerPassword");
+                return result;
+            }
+        }
+
+        public int FilePartSize
+        {
+            get
+            {
+                int result = Convert.ToInt32(GetConfigValue("FilePartSize"));
+                return result;
+            }
+        }
+
+        public List<string> Destinations
+        {
+            get
+            {
+                string destinations = GetConfigValue("Destinations");
+                // Splits on commas only, without trimming or dropping empty entries: "a,b" gives
+                // ["a","b"], "a, b" gives ["a"," b"], and an empty value gives a list holding one
+                // empty string.
+                List<string> result = new List<string>(destinations.Split(','));
+                return result;
+            }
+        }
+
+        public int MaxConnectionAttempts
+        {
+            get
+            {
+                int result = Convert.ToInt32(GetConfigValue("MaxConnectionAttempts"));
+                return result;
+            }
+        }
+
+        public int ReconnectDelay
+        {
+            get
+            {
+                int result = Convert.ToInt32(GetConfigValue("ReconnectDelay"));
+                return result;
+            }
+        }
+
+        public string MonitoringExchange
+        {
+            get
+            {
+                string result = GetConfigValue("MonitoringExchange");
+                return result;
+            }
+        }
+
+        public int MessageCheckInterval
+        {
+            get
+            {
+                try
+                {
+                    int result =
+                        Convert.ToInt32(GetConfigValue("MessageCheckInterval"));
+                    return result;
+                }
+                catch (ConfigKeyNotFound)
+                {
+                    // Only a missing key falls back to 0; a value that is present but not numeric
+                    // still throws FormatException.
+                    return 0;
+                }
+            }
+        }
+
+        public void UpdateConfig(Dictionary<string, string> newConfig)
+        {
+            // Replaces the whole map. A null map makes every later lookup throw
+            // NullReferenceException instead of ConfigKeyNotFound.
+            config = newConfig;
+        }
+
+        public string GetConfigValue(string keyName)
+        {
+            try
+            {
+                // A null keyName makes the indexer throw ArgumentNullException, which the catch
+                // below does not turn into ConfigKeyNotFound.
+                string result = config[keyName];
+                return result;
+            }
+            catch (KeyNotFoundException)
+            {
+                const string errorFormat = "Missing a required config key. [Name: {0}]";
+                throw new ConfigKeyNotFound(String.Format(errorFormat, keyName));
+            }
+        }
+    }
+}
