@@ -6,6 +6,7 @@ using System.Collections.Generic;
 
 namespace SlingShot.HighAvailabilityMessaging.MessagingTypes
 {
+    [System.Serializable]
     public class FrameConfig : Frame
     {
         private Dictionary<string, string> config;

@@ -4,6 +4,7 @@
  */
 namespace SlingShot.HighAvailabilityMessaging.MessagingTypes
 {
+    [System.Serializable]
     public class FrameFileAvailableStatus : Frame
     {
         public FrameFileAvailableStatus()
@@ -12,6 +13,7 @@ namespace SlingShot.HighAvailabilityMessaging.MessagingTypes
 
         public FrameFileAvailableStatus(long technicalKey, string fileName, string filePath, string destinationDevice)
         {
+            Type = FrameType.FileAvailable;
             TechnicalKey = technicalKey;
             FileName = fileName;
             FilePath = filePath;

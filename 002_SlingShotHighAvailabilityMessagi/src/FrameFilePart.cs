@@ -6,6 +6,7 @@ using System;
 
 namespace SlingShot.HighAvailabilityMessaging.MessagingTypes
 {
+    [Serializable]
     public class FrameFilePart : Frame
     {
         public FrameFilePart()

@@ -8,6 +8,7 @@ using System;
 
 namespace SlingShot.HighAvailabilityMessaging.MessagingTypes
 {
+    [Serializable]
     public abstract class FrameFileStatus : Frame
     {
         protected FrameFileStatus()

@@ -321,7 +321,7 @@ namespace SlingShot.HighAvailabilityMessaging.Services {
             LOG.DebugFormat("Processing frame from inbox. [Frame: {0}]", frame);
 
             switch (frame.Type) {
-                case FrameType.FILE_PART:
+                case FrameType.FilePart:
                     FrameFilePart frameFilePart = frame as FrameFilePart;
 
                     String localFilePath = Path.Combine(TempDirectory, frameFilePart.TransferId.ToString());
@@ -340,7 +340,7 @@ namespace SlingShot.HighAvailabilityMessaging.Services {
                         fileReceivedHandler(this, frameFilePart.TransferId, frameFilePart.FileName, localFilePath, replyTo, frameFilePart.FileSize);
                     }
                     break;
-                case FrameType.CONFIG:
+                case FrameType.Config:
                     FrameConfig frameConfig = frame as FrameConfig;
                     if (configHandler != null) {
                         configHandler(this, frameConfig.Config);

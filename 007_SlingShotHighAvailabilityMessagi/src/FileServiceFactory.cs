@@ -3,7 +3,6 @@
  * No broker setup happens here; both parts must be created and configured beforehand.
  */
 using log4net;
-using SlingShot.LoggingUtilities;
 
 namespace SlingShot.HighAvailabilityMessaging.Services
 {

@@ -10,7 +10,6 @@ using System;
 using log4net;
 using SlingShot.HighAvailabilityMessaging.Agents;
 using SlingShot.HighAvailabilityMessaging.MessagingTypes;
-using SlingShot.LoggingUtilities;
 
 namespace SlingShot.HighAvailabilityMessaging.Services
 {
@@ -99,7 +98,7 @@ namespace SlingShot.HighAvailabilityMessaging.Services
 
             switch (frame.Type)
             {
-                case FrameType.FrameFileReceivedStatus:
+                case FrameType.FileReceivedStatus:
                     FrameFileReceivedStatus fileProgress = frame as FrameFileReceivedStatus;
 
                     // The check goes through the property, so a missing callback simply skips the
@@ -107,26 +106,23 @@ namespace SlingShot.HighAvailabilityMessaging.Services
                     if (PartReceivedStatusHandler != null)
                         PartReceivedStatusHandler(this, fileProgress);
                     break;
-                case FrameType.FrameFileReceivedCompletedStatus:
+                case FrameType.FileReceivedCompletedStatus:
                     FrameFileReceivedCompletedStatus fileCompleted = frame as FrameFileReceivedCompletedStatus;
                     if (FileReceivedStatusHandler != null)
                         FileReceivedStatusHandler(this, fileCompleted);
                     break;
-                case FrameType.FrameFileAvailableStatus:
+                case FrameType.FileAvailable:
                     FrameFileAvailableStatus fileAvailable = frame as FrameFileAvailableStatus;
                     if (fileAvailableStatusHandler != null)
                         fileAvailableStatusHandler(this, fileAvailable);
                     break;
-                // These three types arrive on the same queue but are handled by other services, so
+                // These two types arrive on the same queue but are handled by other services, so
                 // they are ignored here to keep them out of the error log.
-                case FrameType.FrameFileAvailable:
+                case FrameType.FilePart:
                       // don't need to do anything here. This is handled by the filetransferserice.
                     break;
-                case FrameType.FrameFileListenerConfig:
+                case FrameType.Config:
                     // don't need to do anything here. This is handled by the configurationservice.
-                    break;
-                case FrameType.FrameFileWithConfiguration:
-                      // don't need to do anything here. This is handled by the filetransferserice.
                     break;
                 // Every other type is logged as an error and discarded; nothing is sent back to
                 // replyTo.

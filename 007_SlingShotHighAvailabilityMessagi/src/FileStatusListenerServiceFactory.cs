@@ -12,7 +12,6 @@ using log4net;
 using SlingShot.HighAvailabilityMessaging.Agents;
 using SlingShot.HighAvailabilityMessaging.Services.FileTransfer;
 using SlingShot.HighAvailabilityMessaging.Utilities;
-using SlingShot.LoggingUtilities;
 
 namespace SlingShot.HighAvailabilityMessaging.Services
 {

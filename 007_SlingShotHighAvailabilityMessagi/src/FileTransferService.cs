@@ -8,7 +8,6 @@
 using System;
 using System.Collections.Generic;
 using log4net;
-using SlingShot.LoggingUtilities;
 
 namespace SlingShot.HighAvailabilityMessaging.Services
 {

@@ -229,8 +229,8 @@ namespace SlingShot.HighAvailabilityMessaging.Services
                 activeFileContext.UpdateStatus(fileStatus, replyTo);
                 // Only receiving progress and receive completion trigger a connection check, keyed
                 // by the same replyTo that identified the reporter.
-                if(frame.Type == FrameType.FileReceivedCompleted
-                    || frame.Type == FrameType.FileReceiving)
+                if(frame.Type == FrameType.FileReceivedCompletedStatus
+                    || frame.Type == FrameType.FileReceivedStatus)
                 {
                     // check hearbeat status
                     activeConnectionContext.CheckConnectionStatus(replyTo);

@@ -7,7 +7,6 @@ using log4net;
 using SlingShot.HighAvailabilityMessaging.Agents;
 using SlingShot.HighAvailabilityMessaging.MessagingTypes;
 using SlingShot.HighAvailabilityMessaging.Utilities;
-using SlingShot.LoggingUtilities;
 
 namespace SlingShot.HighAvailabilityMessaging.Services
 {

@@ -264,7 +264,7 @@ namespace SlingShot.HighAvailabilityMessaging.Services
 				FrameEcho echoFrame = frame as FrameEcho;
 				// Frames echoed from anything other than a timestamp are dropped silently, and the
 				// echoed FrameTimestamp itself is passed on, not the FrameEcho around it.
-				if (echoFrame.EchoedFrame.Type == FrameType.Timestamp)
+				if (echoFrame.EchoedFrame.Type == FrameType.TimeStamp)
 				{
 					FrameTimestamp echoedTimeStamp = echoFrame.EchoedFrame as FrameTimestamp;
 					timestampEchoHandler(this, echoedTimeStamp);

@@ -55,7 +55,7 @@ namespace SlingShot.HighAvailabilityMessaging.Services.Monitor
             // existing one untouched.
             switch(fileStatus.Type)
             {
-                case FrameType.FileSending:
+                case FrameType.FileStatus:
                     // A sending report only refreshes time, count and message; sizes and status
                     // are left to the other frame types.
                     lock(transferInfo)
@@ -65,16 +65,16 @@ namespace SlingShot.HighAvailabilityMessaging.Services.Monitor
                         transferInfo.Message = fileStatus.StatusMessage;
                     }
                     break;
-                case FrameType.FileSent:
+                case FrameType.FileSentStatus:
                     UpdateFileTransferInfo(transferInfo, fileStatus as FrameFileSentStatus);
                     break;
-                case FrameType.FileReceiving:
+                case FrameType.FileReceivedStatus:
                     UpdateFileTransferInfo(transferInfo, fileStatus as FrameFileReceivedStatus);
                     break;
-                case FrameType.FileSentCompleted:
+                case FrameType.FileSentCompletedStatus:
                     UpdateFileTransferInfo(transferInfo, fileStatus as FrameFileSentCompletedStatus);
                     break;
-                case FrameType.FileReceivedCompleted:
+                case FrameType.FileReceivedCompletedStatus:
                     UpdateFileTransferInfo(transferInfo, fileStatus as FrameFileReceivedCompletedStatus);
                     break;
             }
