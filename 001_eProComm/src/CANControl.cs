@@ -490,11 +490,11 @@ namespace eProComm
                             foreach( String s in Program.theServer.canStringList )
                             {
                                 bool display = true;
-                                // The first eight characters are taken as the ID and the text from
-                                // index 9 on as the data; both sides are uppercased, so matching
-                                // ignores case.
-                                string idString = s.Substring( 0, 8 ).ToUpper(); //id portion of the string
-                                string dataString = s.Substring( 9 ).ToUpper(); //data portion of the string
+                                // After the "RX " or "TX " prefix, the eight characters from index 3
+                                // are taken as the ID and the text from index 12 on as the data;
+                                // both sides are uppercased, so matching ignores case.
+                                string idString = s.Substring( 3, 8 ).ToUpper(); //id portion of the string
+                                string dataString = s.Substring( 12 ).ToUpper(); //data portion of the string
 
                                 // see if we need to filter the message and id
 
