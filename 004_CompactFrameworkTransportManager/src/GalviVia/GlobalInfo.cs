@@ -78,6 +78,18 @@ namespace GalviVia {
             NONE = 3, //THIS NEEDS TO BE THE LAST ENUMERATION, NULL
         }
 
+        /// <summary>
+        /// File transfer updates sent to the console; numbers of the console range that no other
+        /// message uses.
+        /// </summary>
+        public enum fastPkg : uint {
+            MSG_UPDATE_DFT_STATUS = 0xDA03,
+            MSG_UPDATE_DFT_IN_OUT_FOLDERS = 0xDA04,
+            MSG_UPDATE_DFT_IN_OUT_STATUS = 0xDA05,
+            MSG_UPDATE_DFT_SENDER_STATUS = 0xDA06,
+            MSG_UPDATE_DFT_RECEIVER_STATUS = 0xDA07,
+        }
+
         public enum TRANSFER_DIRECTION {
             UPLOAD = 0, //SENT
             DOWNLOAD = 1, //RECEIVED

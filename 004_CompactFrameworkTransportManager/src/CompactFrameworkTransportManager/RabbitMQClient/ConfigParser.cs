@@ -57,7 +57,7 @@ namespace CompactFrameworkTransportManager.RabbitMQClient
             {
                 // The host comes from the WirelessDNS site list rather than from the stored keys,
                 // so no config entry changes it.
-                return WirelessDNS.siteList[(int) WirelessDNS.SITE.MESSAGE_BROKER_DOMAIN].address;
+                return WirelessDNS.siteList[(int) WirelessDNS.siteIndex.WIRELESS_DURABLE_FILE_TRANSFER].address;
             }
         }
 
