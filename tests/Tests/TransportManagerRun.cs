@@ -28,13 +28,13 @@ namespace Tests
         public readonly List<uint> PackageManagerMessages = new List<uint>();
 
         /// <summary>Lays out the working folder; the registration entry points at this port.</summary>
-        public TransportManagerRun(int registrationPort, string deviceId = null, string debugMode = "false", string statusInterval = "300000")
+        public TransportManagerRun(int registrationPort, string deviceId = null, string debugMode = "false", string statusInterval = "300000", string partSize = "65536")
         {
             string config = File.ReadAllText(Path.Combine(bin, "..", "..", "..", "..", "..", "004_CompactFrameworkTransportManager", "src",
                 "CompactFrameworkTransportManager", "TransportManager.exe.config"));
             config = config.Replace("\"DurableFileTransfer\"", "\"" + Exchange + "\"").Replace("\"Monitoring\"", "\"" + Monitoring + "\"")
                 .Replace("\"Central\"", "\"" + Central + "\"").Replace("key=\"DebugMode\" value=\"false\"", "key=\"DebugMode\" value=\"" + debugMode + "\"")
-                .Replace("\"300000\"", "\"" + statusInterval + "\"").Replace("\"5000\"", "\"1000\"");
+                .Replace("\"300000\"", "\"" + statusInterval + "\"").Replace("\"65536\"", "\"" + partSize + "\"").Replace("\"5000\"", "\"1000\"");
             File.WriteAllText(Path.Combine(Folder, Wireless + "TransportManager.exe.config"), config);
             string sites = "";
             for (int i = 0; i < 10; i++)
