@@ -3,7 +3,9 @@
  *   PackageUtility.exe -manifest -overwrite=always -r -received "PACKAGE" "FOLDER"
  * It opens the package (a zip) and writes its manifest.txt entry to FOLDER + "\manifest.txt",
  * joined exactly as the caller joins it, replacing an old one. A zip without a manifest, or a file
- * that is not a zip, leaves nothing written.
+ * that is not a zip, leaves nothing written. Under Mono that name is one literal file beside the
+ * folder, which the caller's removal of the folder does not take away, so an old one is removed
+ * first, as a fresh folder would have none.
  */
 using System;
 using System.Collections.Generic;
@@ -24,6 +26,8 @@ namespace PackageUtility
                 return 2;
             }
             string target = paths[paths.Count - 1] + @"\manifest.txt";
+            if (File.Exists(target))
+                File.Delete(target);
             try
             {
                 using (ZipArchive zip = ZipFile.OpenRead(paths[paths.Count - 2]))
