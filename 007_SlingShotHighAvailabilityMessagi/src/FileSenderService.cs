@@ -664,10 +664,10 @@ namespace SlingShot.HighAvailabilityMessaging.Services
 		
             Boolean loaded = false;
 
-            // Loads the record kept for this file in TempDirectory; each transfer still listed in
+            // Loads the record kept under fileName in TempDirectory; each transfer still listed in
             // it is requeued to its recorded destination, and QueueFileParts skips the offsets
             // already delivered.
-            ActiveUploadsOfFile activeList = ActiveUploadsOfFile.Load(Path.GetFileName(filePath), this.TempDirectory);
+            ActiveUploadsOfFile activeList = ActiveUploadsOfFile.Load(fileName, this.TempDirectory);
 
             foreach (Guid transferId in activeList.ActiveUploads.Keys)
             {
@@ -679,7 +679,7 @@ namespace SlingShot.HighAvailabilityMessaging.Services
             // the given destinations; otherwise those destinations are not used.
             if (!loaded)
             {
-                QueueFileForSend(filePath, destinations);
+                QueueFileForSend(filePath, destinations, fileName);
             }
         }
 

@@ -58,7 +58,14 @@ namespace Central
                 string[] words = line.Trim().Split(new[] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries);
                 if (words.Length == 3 && words[0] == "send")
                 {
-                    transfer.SendFile(words[1], new List<string> { words[2] });
+                    try
+                    {
+                        transfer.SendFile(words[1], new List<string> { words[2] });
+                    }
+                    catch (Exception ex)
+                    {
+                        Console.WriteLine("send failed: {0}", ex.Message);
+                    }
                 }
                 else if (words.Length == 3 && words[0] == "config" && words[2].Contains("="))
                 {
@@ -72,6 +79,7 @@ namespace Central
                 }
             }
             transfer.StopTransferring();
+            monitor.Subscription.StopSubscription();
         }
 
         static void OnFileReceived(FileListenerService sender, Guid transferId, string fileName, string tempFilePath, string replyTo, long fileSize)

@@ -67,15 +67,16 @@ namespace Tests
             Guid transferId = Guid.NewGuid();
             ActiveUploadsOfFile record = new ActiveUploadsOfFile();
             record.ActiveUploads.Add(transferId, new ActiveUpload(new List<int> { 0 }, listenerQueue));
-            ActiveUploadsOfFile.Dump(record, "data.bin", senderTemp);
+            // The transfer was queued under a given name, which keeps its record.
+            ActiveUploadsOfFile.Dump(record, "renamed.bin", senderTemp);
             // The listener already holds the part delivered before the interruption.
             byte[] firstPart = new byte[1000];
             Array.Copy(File.ReadAllBytes(source), firstPart, 1000);
             File.WriteAllBytes(Path.Combine(temp, transferId.ToString()), firstPart);
 
             List<int> offsets = new List<int>();
-            string received = null;
-            FileListenerService listener = Listener(exchange, listenerQueue, temp, (s, id, name, path, replyTo, size) => received = path,
+            string received = null, receivedName = null;
+            FileListenerService listener = Listener(exchange, listenerQueue, temp, (s, id, name, path, replyTo, size) => { receivedName = name; received = path; },
                 (s, part, replyTo) => { lock (offsets) offsets.Add(part.Offset); });
             FileSenderService sender = FileSenderServiceFactory.Create(Broker.Host, Broker.User, Broker.Password, Broker.Port, "/",
                 exchange, Broker.Name("central"), 1000, senderTemp, 1, 1000, (s, id, name, dest, size) => { }, null, null, null, null);
@@ -83,8 +84,9 @@ namespace Tests
             sender.StartSending();
             try
             {
-                sender.ResumeSend(source, new List<string> { "someone-else" });
+                sender.ResumeSend(source, new List<string> { "someone-else" }, "renamed.bin");
                 Assert.True(Broker.Until(() => received != null));
+                Assert.Equal("renamed.bin", receivedName);
                 Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(received));
                 lock (offsets) Assert.Equal(new List<int> { 1000, 2000 }, offsets);
             }
