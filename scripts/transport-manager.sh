@@ -27,10 +27,14 @@ fi
 if ! answers "$port"; then
   nohup mono "$top/stubs/RegistrationServer/$bin/RegistrationServer.exe" "$port" > "$work/registration.log" 2>&1 &
 fi
-if ! pgrep -f "Central.exe" > /dev/null; then
+# The central side this script started for this working folder keeps its process id in central.pid.
+central=$(cat "$work/central.pid" 2> /dev/null || true)
+if ! grep -qs "Central.exe" "/proc/${central:-none}/cmdline"; then
   # The central side reads its commands from central.in: echo "send PATH DEVICE" >> central.in
   mkdir -p "$work/central" && touch "$work/central.in"
-  (cd "$work/central" && tail -n 0 -f "$work/central.in" | nohup mono "$top/examples/Central/$bin/Central.exe" > "$work/central.log" 2>&1 &)
+  cd "$work/central"
+  tail -n 0 -f "$work/central.in" | nohup mono "$top/examples/Central/$bin/Central.exe" > "$work/central.log" 2>&1 &
+  echo $! > "$work/central.pid"
 fi
 
 cd "$work"

@@ -134,6 +134,20 @@ namespace Tests
             }, 30000);
         }
 
+        /// <summary>Whether xdotool finds a window of this name on the display: any, or only a mapped one.</summary>
+        public static bool WindowFound(string name, bool onlyVisible)
+        {
+            ProcessStartInfo start = new ProcessStartInfo("xdotool", "search " + (onlyVisible ? "--onlyvisible " : "") + "--name \"^" + name + "$\"");
+            start.UseShellExecute = false;
+            start.RedirectStandardOutput = true;
+            using (Process search = Process.Start(start))
+            {
+                search.StandardOutput.ReadToEnd();
+                search.WaitForExit();
+                return search.ExitCode == 0;
+            }
+        }
+
         public string Settings() { return File.ReadAllText(Literal(Wireless + "settings.xml")); }
         public string Config() { return File.ReadAllText(Literal(Wireless + "TransportManager.exe.config")); }
 

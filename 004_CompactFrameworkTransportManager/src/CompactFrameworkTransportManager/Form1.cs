@@ -213,6 +213,7 @@ namespace CompactFrameworkTransportManager
       this.Name = "Form1";
       this.Text = "TransportManager";
       this.GotFocus += new System.EventHandler(this.OnFocus);
+      this.Shown += new System.EventHandler(this.OnFocus);
       this.Closing += new System.ComponentModel.CancelEventHandler(this.Form1_Closing);
       this.ResumeLayout(false);
     }
@@ -607,7 +608,7 @@ namespace CompactFrameworkTransportManager
       }
 
 
-      //Hide the window when it gets focus unless in debug mode
+      //Hide the window when it is shown or gets focus unless in debug mode
       private void OnFocus(object sender, EventArgs e)
         {
             // Outside debug mode the window hides as soon as it gets focus, and DoEvents then
