@@ -2,6 +2,7 @@
  * Stand-in for the touch-screen control library's on-screen keypads. Each is a modal dialog that
  * starts from the text box's text, has backspace and clear keys, and on OK writes the typed text
  * (no longer than the box's MaxLength) into the box; Cancel leaves the box as it was.
+ * Once closed it releases the pointer the box captured on the tap that opened it.
  * HexPad offers 0-9 and A-F (digits only when AllowAlpha is false); AlphaPad offers letters,
  * digits, space and the punctuation of GPS sentences.
  */
@@ -36,6 +37,10 @@ namespace Raven.Controls
             AddCommand("OK", 195, delegate { target.Text = typed; DialogResult = DialogResult.OK; });
             AddCommand("Cancel", 290, delegate { DialogResult = DialogResult.Cancel; });
             Shown += delegate { ShowKeys(); };
+            // Opened from the box's GotFocus during a tap, the pad gets that tap's release, so under
+            // Mono the box keeps the pointer it captures for the press and would take every later
+            // tap. Once the tap's handling is done, the box lets it go.
+            Closed += delegate { target.BeginInvoke((MethodInvoker)delegate { target.Capture = false; }); };
             UpdateDisplay();
         }
 

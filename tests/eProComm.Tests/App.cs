@@ -1,6 +1,8 @@
 // Runs eProComm as its Program starts it, on a thread of its own, and drives its controls.
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
@@ -8,6 +10,7 @@ using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using eProComm;
+using Raven.Controls;
 using Xunit;
 
 namespace eProComm.Tests
@@ -64,6 +67,38 @@ namespace eProComm.Tests
             MethodInfo click = typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic);
             up.Invoke(control, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 1, 1, 0) });
             click.Invoke(control, new object[] { EventArgs.Empty });
+        }
+
+        /// <summary>
+        /// Taps as the touch screen does, through the X server: the pointer moves over the control and
+        /// xdotool sends the press and release to the control's own X window, so that another
+        /// program's window lying on top does not take the tap.
+        /// </summary>
+        public void Tap(Control control)
+        {
+            Point center = Ui(() => control.PointToScreen(new Point(control.Width / 2, control.Height / 2)));
+            ProcessStartInfo start = new ProcessStartInfo("xdotool", string.Format("mousemove {0} {1} click --window {2} 1",
+                center.X, center.Y, Ui(() => control.Handle)));
+            start.UseShellExecute = false;
+            using (Process xdotool = Process.Start(start)) xdotool.WaitForExit();
+        }
+
+        /// <summary>The key of this text on the open keypad, or null when the pad has none.</summary>
+        public Button Key(string text)
+        {
+            List<Button> keys = null;
+            Assert.True(Until(() => (keys = Ui(() => Application.OpenForms.OfType<KeyPad>().SelectMany(pad => pad.Controls.Cast<Control>()
+                .SelectMany(c => c is Button ? new[] { c } : c.Controls.Cast<Control>())).OfType<Button>().ToList())).Count > 4));
+            return keys.FirstOrDefault(key => key.Text == text);
+        }
+
+        /// <summary>Types on the open keypad by tapping Clear, the keys and OK, and waits until it closes.</summary>
+        public void Type(string text)
+        {
+            Tap(Key("Clear"));
+            foreach (char c in text) Tap(Key(c == ' ' ? "Space" : c.ToString()));
+            Tap(Key("OK"));
+            Assert.True(Until(() => Ui(() => !Application.OpenForms.OfType<KeyPad>().Any())));
         }
 
         /// <summary>Waits for a message box with this caption and closes it.</summary>

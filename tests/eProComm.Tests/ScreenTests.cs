@@ -68,12 +68,16 @@ namespace eProComm.Tests
         public void OptionFiltersApplyToBothConsoles()
         {
             ListBox canList = app.Main.canControl.listBoxCAN;
-            Tab("btnCAN");
+            Tab("btnOptions");
+            // A value typed on the keypad from a tap on its box; the next tap acts where it lands.
+            app.Tap(options.txtCAN1);
+            app.Type("123");
+            app.Tap(options.btnCAN1);
+            Assert.True(App.Until(() => app.Ui(() => options.btnCAN1.Text) == "ID Match"));
+            app.Tap(App.Field<ButtonEx>(app.Main, "btnCAN"));
+            Assert.True(App.Until(() => app.Ui(() => app.Main.canControl.Visible)));
             using (TcpClient can = App.Connect(8725))
             {
-                app.Ui(() => options.txtCAN1.Text = "123");
-                app.Press(options.btnCAN1);
-                Assert.Equal("ID Match", app.Ui(() => options.btnCAN1.Text));
                 App.Write(can, App.Can(0x123, "AA"), App.Can(0x456, "BB"));
                 Assert.True(App.Until(() => app.Lines(canList).Count == 1));
                 Assert.StartsWith("RX 00000123", app.Lines(canList)[0]);
@@ -97,16 +101,20 @@ namespace eProComm.Tests
             }
 
             ListBox gpsList = App.Field<ListBox>(app.Main.gpsControl, "listBoxGPS");
-            Tab("btnGPS");
+            Tab("btnOptions");
+            app.Tap(options.txtGPS1);
+            app.Type("GGA");
+            app.Tap(options.txtGPS2);
+            app.Type("$GPGGA,9");
+            app.Tap(options.btnGPS1);
+            app.Tap(options.btnGPS2);
+            app.Tap(options.btnGPS2);
+            Assert.True(App.Until(() => app.Ui(() => options.btnGPS2.Text) == "Ignore"));
+            Assert.Equal("Match", app.Ui(() => options.btnGPS1.Text));
+            app.Tap(App.Field<ButtonEx>(app.Main, "btnGPS"));
+            Assert.True(App.Until(() => app.Ui(() => app.Main.gpsControl.Visible)));
             using (TcpClient gps = App.Connect(8726))
             {
-                app.Ui(() => options.txtGPS1.Text = "gga");
-                app.Ui(() => options.txtGPS2.Text = "$GPGGA,9");
-                app.Press(options.btnGPS1);
-                app.Press(options.btnGPS2);
-                app.Press(options.btnGPS2);
-                Assert.Equal("Match", app.Ui(() => options.btnGPS1.Text));
-                Assert.Equal("Ignore", app.Ui(() => options.btnGPS2.Text));
                 // The ignore list wins over a match.
                 App.Write(gps, App.Gps("$gpgga,1"), App.Gps("$gprmc,2"), App.Gps("$gpgga,9"));
                 Assert.True(App.Until(() => app.Lines(gpsList).Count == 1));
@@ -126,24 +134,33 @@ namespace eProComm.Tests
         public void SendOnceAndRepeatUntilStop()
         {
             CANControl can = app.Main.canControl;
+            ButtonEx message = App.Field<ButtonEx>(can, "btnMessage");
             Tab("btnCAN");
+            app.Tap(message);
             using (TcpClient client = App.Connect(8725))
             {
                 NetworkStream stream = client.GetStream();
                 stream.ReadTimeout = 5000;
                 // The server takes the connection on its next poll.
                 Assert.True(App.Until(() => App.Field<TcpClient>(Program.theServer, "canClient") != null));
-                app.Ui(() => { can.txtAddress.Text = "1AB"; can.txtMessage.Text = "1122"; can.txtRepeat.Text = ""; });
-                app.Press(can.btnSend);
+                // Typed on the keypad from taps on the boxes; each next tap acts where it lands.
+                app.Tap(can.txtAddress);
+                app.Type("1AB");
+                app.Tap(can.txtMessage);
+                app.Type("1122");
+                app.Tap(can.btnSend);
                 byte[] frame = new byte[14];
                 int got = 0;
                 while (got < 14) got += stream.Read(frame, got, 14 - got);
                 Assert.Equal(App.Can(0x1AB, "0000000000001122"), frame);
                 Assert.True(App.Until(() => app.Lines(can.listBoxCAN).Contains("TX 000001AB 00 00 00 00 00 00 11 22")));
 
-                app.Ui(() => can.txtRepeat.Text = "50");
-                app.Press(can.btnSend);
-                Assert.Equal("Stop", app.Ui(() => can.btnSend.Text));
+                app.Tap(can.txtRepeat);
+                // The repeat takes digits only.
+                Assert.Null(app.Key("A"));
+                app.Type("50");
+                app.Tap(can.btnSend);
+                Assert.True(App.Until(() => app.Ui(() => can.btnSend.Text) == "Stop"));
                 Assert.False(app.Ui(() => can.txtAddress.Enabled));
                 got = 0;
                 byte[] frames = new byte[14 * 3];
@@ -164,6 +181,7 @@ namespace eProComm.Tests
             }
             Assert.True(App.Until(() => App.Field<TcpClient>(Program.theServer, "canClient") == null));
             Assert.False(Program.theServer.WriteCanMessage(1, new byte[8]));
+            app.Tap(message);
         }
 
         [Fact]
