@@ -87,6 +87,7 @@ namespace eProComm.Tests
         public Button Key(string text)
         {
             List<Button> keys = null;
+            // The pad lays out its keys, beside its four command buttons, once it is shown.
             Assert.True(Until(() => (keys = Ui(() => Application.OpenForms.OfType<KeyPad>().SelectMany(pad => pad.Controls.Cast<Control>()
                 .SelectMany(c => c is Button ? new[] { c } : c.Controls.Cast<Control>())).OfType<Button>().ToList())).Count > 4));
             return keys.FirstOrDefault(key => key.Text == text);
@@ -96,7 +97,7 @@ namespace eProComm.Tests
         public void Type(string text)
         {
             Tap(Key("Clear"));
-            foreach (char c in text) Tap(Key(c == ' ' ? "Space" : c.ToString()));
+            foreach (char c in text) Tap(Key(c.ToString()));
             Tap(Key("OK"));
             Assert.True(Until(() => Ui(() => !Application.OpenForms.OfType<KeyPad>().Any())));
         }

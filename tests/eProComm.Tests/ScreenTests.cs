@@ -137,6 +137,7 @@ namespace eProComm.Tests
             ButtonEx message = App.Field<ButtonEx>(can, "btnMessage");
             Tab("btnCAN");
             app.Tap(message);
+            Assert.True(App.Until(() => app.Ui(() => message.Text) == "Hide MSG"));
             using (TcpClient client = App.Connect(8725))
             {
                 NetworkStream stream = client.GetStream();
@@ -182,6 +183,7 @@ namespace eProComm.Tests
             Assert.True(App.Until(() => App.Field<TcpClient>(Program.theServer, "canClient") == null));
             Assert.False(Program.theServer.WriteCanMessage(1, new byte[8]));
             app.Tap(message);
+            Assert.True(App.Until(() => app.Ui(() => message.Text) == "Show MSG"));
         }
 
         [Fact]
