@@ -79,10 +79,10 @@ namespace eProComm.Tests
             ButtonEx message = App.Field<ButtonEx>(can, "btnMessage");
             app.Press(message);
             Assert.Equal("Hide MSG", app.Ui(() => message.Text));
-            // The list box rounds its height down to whole rows.
-            Assert.InRange(app.Ui(() => list.Height), 240, 260);
+            // The list box rounds its height down to whole rows, which Mono may apply a moment later.
+            Assert.True(App.Until(() => app.Ui(() => list.Height >= 240 && list.Height <= 260)));
             app.Press(message);
-            Assert.InRange(app.Ui(() => list.Height), 320, 340);
+            Assert.True(App.Until(() => app.Ui(() => list.Height >= 320 && list.Height <= 340)));
 
             app.Press(App.Field<ButtonEx>(can, "btnClear"));
             Assert.Empty(app.Lines(list));
