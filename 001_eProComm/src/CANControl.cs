@@ -104,6 +104,7 @@ namespace eProComm
             this.listBoxCAN.Anchor = ((System.Windows.Forms.AnchorStyles)((((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom)
                         | System.Windows.Forms.AnchorStyles.Left)
                         | System.Windows.Forms.AnchorStyles.Right)));
+            this.listBoxCAN.BackColor = System.Drawing.SystemColors.Window;
             this.listBoxCAN.Font = new System.Drawing.Font("Arial", 10F);
             this.listBoxCAN.Location = new System.Drawing.Point(0, 0);
             this.listBoxCAN.Name = "listBoxCAN";
@@ -491,10 +492,11 @@ namespace eProComm
                             {
                                 bool display = true;
                                 // After the "RX " or "TX " prefix, the eight characters from index 3
-                                // are taken as the ID and the text from index 12 on as the data;
-                                // both sides are uppercased, so matching ignores case.
+                                // are taken as the ID and the text from index 12 on, without the spaces
+                                // between its bytes, as the data (as typed on the hex keypad); both
+                                // sides are uppercased, so matching ignores case.
                                 string idString = s.Substring( 3, 8 ).ToUpper(); //id portion of the string
-                                string dataString = s.Substring( 12 ).ToUpper(); //data portion of the string
+                                string dataString = s.Substring( 12 ).Replace( " ", "" ).ToUpper(); //data portion of the string
 
                                 // see if we need to filter the message and id
 

@@ -40,6 +40,7 @@ namespace eProComm
             this.listBoxGPS.Anchor = ((System.Windows.Forms.AnchorStyles)((((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom)
                         | System.Windows.Forms.AnchorStyles.Left)
                         | System.Windows.Forms.AnchorStyles.Right)));
+            this.listBoxGPS.BackColor = System.Drawing.SystemColors.Window;
             this.listBoxGPS.Font = new System.Drawing.Font("Arial", 10F, System.Drawing.FontStyle.Regular);
             this.listBoxGPS.Location = new System.Drawing.Point(0, 0);
             this.listBoxGPS.Name = "listBoxGPS";

@@ -36,6 +36,7 @@ namespace eProComm.Tests
                 client.GetStream().Write(split, 5, 9);
                 Assert.True(App.Until(() => app.Lines(list).Count == 2));
                 Assert.Equal(new[] { "RX 00000123 11 22 33 44 55 66 77 88", "RX 000007FF AB 00 00 00 00 00 00 00" }, app.Lines(list));
+                Assert.NotEqual(app.Ui(() => list.BackColor.ToArgb()), app.Ui(() => list.ForeColor.ToArgb()));
             }
 
             // A length too short to frame drops the connection; the next client is served.

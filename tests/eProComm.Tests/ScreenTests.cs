@@ -38,6 +38,7 @@ namespace eProComm.Tests
                 App.Write(client, App.Gps("$gpgga,1"), App.Gps("$gprmc,2"));
                 Assert.True(App.Until(() => app.Lines(list).Count == 2));
                 Assert.Equal(new[] { "$GPGGA,1", "$GPRMC,2" }, app.Lines(list));
+                Assert.NotEqual(app.Ui(() => list.BackColor.ToArgb()), app.Ui(() => list.ForeColor.ToArgb()));
 
                 ButtonEx pause = App.Field<ButtonEx>(gps, "btnPlayPause");
                 app.Press(pause);
@@ -88,12 +89,16 @@ namespace eProComm.Tests
                 Assert.True(App.Until(() => app.Lines(canList).Count == 2));
                 Assert.StartsWith("RX 00000456", app.Lines(canList)[1]);
 
-                app.Ui(() => options.txtCAN1.Text = "cc");
-                app.Press(options.btnCAN1);
-                Assert.Equal("Data", app.Ui(() => options.btnCAN1.Text));
-                App.Write(can, App.Can(0x123, "AA"), App.Can(0x456, "CC"));
+                // A Data value of two bytes, typed as the keypad gives it, without spaces.
+                Tab("btnOptions");
+                app.Tap(options.txtCAN1);
+                app.Type("11CC");
+                app.Tap(options.btnCAN1);
+                Assert.True(App.Until(() => app.Ui(() => options.btnCAN1.Text) == "Data"));
+                Tab("btnCAN");
+                App.Write(can, App.Can(0x123, "CC11"), App.Can(0x456, "0011CC"));
                 Assert.True(App.Until(() => app.Lines(canList).Count == 3));
-                Assert.StartsWith("RX 00000456 CC", app.Lines(canList)[2]);
+                Assert.StartsWith("RX 00000456 00 11 CC", app.Lines(canList)[2]);
 
                 app.Press(options.btnCAN1);
                 Assert.Equal("Off", app.Ui(() => options.btnCAN1.Text));
