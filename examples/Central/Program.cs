@@ -4,6 +4,7 @@
  * sees, and reads commands on standard input:
  *   send PATH DEVICE          sends a file to a device
  *   config DEVICE KEY=VALUE   sends a config frame to a device
+ * At the end of its input it waits until each file it sent is reported sent, then stops.
  * Options (defaults are the transport manager's shipped settings):
  *   --host localhost --port 5672 --user guest --password guest --vhost /
  *   --exchange DurableFileTransfer --monitoring Monitoring --name Central
@@ -26,6 +27,7 @@ namespace Central
             { "vhost", "/" }, { "exchange", "DurableFileTransfer" }, { "monitoring", "Monitoring" },
             { "name", "Central" }, { "inbox", "received" }, { "temp", "temp" }, { "partsize", "65536" }
         };
+        static int pending;
 
         static void Main(string[] args)
         {
@@ -44,7 +46,11 @@ namespace Central
                 temp, 500, 5, 5000, OnFileReceived, null, null, null, null, null);
             FileSenderService sender = FileSenderServiceFactory.Create(host, user, password, port, vhost, options["exchange"], name,
                 int.Parse(options["partsize"]), temp, 5, 5000,
-                (s, id, file, destination, size) => Console.WriteLine("sent {0} to {1} ({2} bytes)", file, destination, size),
+                (s, id, file, destination, size) =>
+                {
+                    Console.WriteLine("sent {0} to {1} ({2} bytes)", file, destination, size);
+                    Interlocked.Decrement(ref pending);
+                },
                 null, null, null, null);
             FileTransferService transfer = FileServiceFactory.Create(listener, sender);
             transfer.StartTransferring();
@@ -60,10 +66,12 @@ namespace Central
                 {
                     try
                     {
+                        Interlocked.Increment(ref pending);
                         transfer.SendFile(words[1], new List<string> { words[2] });
                     }
                     catch (Exception ex)
                     {
+                        Interlocked.Decrement(ref pending);
                         Console.WriteLine("send failed: {0}", ex.Message);
                     }
                 }
@@ -78,6 +86,8 @@ namespace Central
                     Console.WriteLine("commands: send PATH DEVICE | config DEVICE KEY=VALUE");
                 }
             }
+            // The sender sends what is queued only while it runs: wait until each send is reported sent.
+            while (pending > 0) Thread.Sleep(100);
             transfer.StopTransferring();
             monitor.Subscription.StopSubscription();
         }
