@@ -27,9 +27,11 @@ fi
 if ! answers "$port"; then
   nohup mono "$top/stubs/RegistrationServer/$bin/RegistrationServer.exe" "$port" > "$work/registration.log" 2>&1 &
 fi
-# The central side this script started for this working folder keeps its process id in central.pid.
-central=$(cat "$work/central.pid" 2> /dev/null || true)
-if ! grep -qs "Central.exe" "/proc/${central:-none}/cmdline"; then
+# Every transport manager sends to the queue Central: a central side starts only when nothing reads it.
+if rabbitmqctl -q list_queues name consumers 2> /dev/null | awk '$1 == "Central" && $2 > 0 {n++} END {exit !n}'; then
+  echo "Using the central side already reading the queue Central; its commands go where it was started."
+else
+  # The central side started here keeps its process id in central.pid (kill $(cat central.pid) stops it).
   # The central side reads its commands from central.in: echo "send PATH DEVICE" >> central.in
   mkdir -p "$work/central" && touch "$work/central.in"
   cd "$work/central"
