@@ -368,7 +368,7 @@ namespace SlingShot.HighAvailabilityMessaging.Agents
 			
 			theThread = new Thread(new ThreadStart(this.Publish));
 
-			// Set and start, set is key for Join to work, otherwise we get a NullReferenceExcepton (via our call to Join)
+			// Set and start
 			theThread.Name = "PublishingAgent Thread " + Environment.TickCount;
 			theThread.IsBackground = true;
 			theThread.Start();
@@ -377,7 +377,9 @@ namespace SlingShot.HighAvailabilityMessaging.Agents
 		public void StopPublishing()
 		{
 			// Block until quit completed; to return promptly, make sure the Heartbeat interval is small.
-			if (theThread != null)
+			// The thread clears theThread as it ends, so join the one read here.
+			Thread thread = theThread;
+			if (thread != null)
 			{
 				// Stop any automatic reconnects. We need this before we join the thread.
 				// Other wise the thread could be stopped up since the Join could get called
@@ -388,7 +390,7 @@ namespace SlingShot.HighAvailabilityMessaging.Agents
 				m_quitEvent.Set();
 
 				// Threads are cool, someone needs to Join them.
-				theThread.Join();
+				thread.Join();
 				theThread = null;
 			}
 		}

@@ -306,7 +306,7 @@ namespace SlingShot.HighAvailabilityMessaging.Agents
 			
 			theThread = new Thread(new ThreadStart(this.Subscribe));
 
-			// Set and start, set is key for Join to work, otherwise we get a NullReferenceExcepton (via our call to Join)
+			// Set and start
 			theThread.Name = "SubscriptionAgent Thread " + Environment.TickCount;
 			theThread.IsBackground = true;
 			theThread.Start();
@@ -315,7 +315,9 @@ namespace SlingShot.HighAvailabilityMessaging.Agents
 		public void StopSubscription()
 		{
 			// Block until quit completed; to return promptly, make sure the Heartbeat interval is small.
-			if (theThread != null)
+			// The thread clears theThread as it ends, so join the one read here.
+			Thread thread = theThread;
+			if (thread != null)
 			{
 				// Attempt to gracefully disconnect
 				m_quitEvent.Set();
@@ -326,7 +328,7 @@ namespace SlingShot.HighAvailabilityMessaging.Agents
 				autoConnection.StopAutoConnecting();
 				
 				// Threads are cool, someone needs to Join them.
-				theThread.Join();
+				thread.Join();
 				theThread = null;
 			}
 		}
