@@ -4,7 +4,7 @@
  * sees, and reads commands on standard input:
  *   send PATH DEVICE          sends a file to a device
  *   config DEVICE KEY=VALUE   sends a config frame to a device
- * At the end of its input it waits until each file it sent is reported sent, then stops.
+ * At the end of its input it waits until each file with bytes it sent is reported sent, then stops.
  * Options (defaults are the transport manager's shipped settings):
  *   --host localhost --port 5672 --user guest --password guest --vhost /
  *   --exchange DurableFileTransfer --monitoring Monitoring --name Central
@@ -64,14 +64,16 @@ namespace Central
                 string[] words = line.Trim().Split(new[] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries);
                 if (words.Length == 3 && words[0] == "send")
                 {
+                    // An empty file queues no part, so nothing reports it sent: it is not waited for.
+                    int count = File.Exists(words[1]) && new FileInfo(words[1]).Length > 0 ? 1 : 0;
                     try
                     {
-                        Interlocked.Increment(ref pending);
+                        Interlocked.Add(ref pending, count);
                         transfer.SendFile(words[1], new List<string> { words[2] });
                     }
                     catch (Exception ex)
                     {
-                        Interlocked.Decrement(ref pending);
+                        Interlocked.Add(ref pending, -count);
                         Console.WriteLine("send failed: {0}", ex.Message);
                     }
                 }
