@@ -64,16 +64,14 @@ namespace Central
                 string[] words = line.Trim().Split(new[] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries);
                 if (words.Length == 3 && words[0] == "send")
                 {
-                    // An empty file queues no part, so nothing reports it sent: it is not waited for.
-                    int count = File.Exists(words[1]) && new FileInfo(words[1]).Length > 0 ? 1 : 0;
                     try
                     {
-                        Interlocked.Add(ref pending, count);
                         transfer.SendFile(words[1], new List<string> { words[2] });
+                        // An empty file queues no part, so nothing reports it sent: it is not waited for.
+                        if (new FileInfo(words[1]).Length > 0) Interlocked.Increment(ref pending);
                     }
                     catch (Exception ex)
                     {
-                        Interlocked.Add(ref pending, -count);
                         Console.WriteLine("send failed: {0}", ex.Message);
                     }
                 }
@@ -88,7 +86,8 @@ namespace Central
                     Console.WriteLine("commands: send PATH DEVICE | config DEVICE KEY=VALUE");
                 }
             }
-            // The sender sends what is queued only while it runs: wait until each send is reported sent.
+            // The sender sends what is queued only while it runs: wait until each send is reported sent
+            // (a report may come before its send was counted; only the total at this point matters).
             while (pending > 0) Thread.Sleep(100);
             transfer.StopTransferring();
             monitor.Subscription.StopSubscription();
