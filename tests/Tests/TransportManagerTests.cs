@@ -17,10 +17,11 @@ namespace Tests
             using (TransportManagerRun run = new TransportManagerRun(1, "DEV-1", statusInterval: "1000"))
             {
                 run.Start();
-                // Outside debug mode the window exists but is not on the screen.
+                Assert.True(run.ConsoleGets(Registered, StatusCreate, StatusCreate));
+                // The second status request comes from the status timer, so the form's message loop
+                // runs: outside debug mode its window exists but is not on the screen.
                 Assert.True(TransportManagerRun.WindowFound("TransportManager", false));
                 Assert.False(TransportManagerRun.WindowFound("TransportManager", true));
-                Assert.True(run.ConsoleGets(Registered, StatusCreate, StatusCreate));
                 // The status request answers Registered; heartbeat and Ethernet messages are only logged.
                 run.Send(Heartbeat);
                 run.Send(EthernetInUse);
