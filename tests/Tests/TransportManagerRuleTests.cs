@@ -30,6 +30,10 @@ namespace Tests
 
         public void Dispose()
         {
+            // A KeyValueFile saves itself to its (relative) file when collected: let those made
+            // here write in this folder, not in the one the tests started in.
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
             Directory.SetCurrentDirectory(previous);
         }
 
@@ -136,6 +140,10 @@ namespace Tests
 
             foreach (var manifest in new[] { Tuple.Create(true, "Prescription"), Tuple.Create(false, "") })
             {
+                // The reader of an earlier manifest writes it back when collected, under Mono as a
+                // literal file here; collecting now leaves it to the utility, which removes it first.
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
                 File.Delete("package.zip");
                 using (ZipArchive zip = ZipFile.Open("package.zip", ZipArchiveMode.Create))
                 {
