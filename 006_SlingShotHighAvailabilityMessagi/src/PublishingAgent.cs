@@ -213,9 +213,6 @@ namespace SlingShot.HighAvailabilityMessaging.Agents
 
 		private void Publish()
 		{
-			// Clear quit event
-			m_quitEvent.Reset();
-
 			try
 			{
 				try
@@ -225,16 +222,14 @@ namespace SlingShot.HighAvailabilityMessaging.Agents
 				}    
 				catch(Exception e)
 				{
+					// Logged, and the background thread ends here; rethrown, it would end the process.
 					log.Error("An unhandled exception occured while publishing messages", e);	
-			
-					// This will kill the background thread.
-					throw e;
 				}
 			}
-				// Gaurantees theThread is reset and can be started again later.
+				// Gaurantees theThread is reset and can be started again later, unless it already holds a newer thread.
 			finally
 			{
-				theThread = null;
+				Interlocked.CompareExchange(ref theThread, null, Thread.CurrentThread);
 			}
 		}
 
@@ -250,7 +245,15 @@ namespace SlingShot.HighAvailabilityMessaging.Agents
 		{
 			if (frameSentHandler != null)
 			{
-				frameSentHandler(frame, route);
+				// The frame is already published, so a failing handler must not put it back in the outbox.
+				try
+				{
+					frameSentHandler(frame, route);
+				}
+				catch(Exception e)
+				{
+					log.Error("An unhandled exception occured in the frame sent handler", e);
+				}
 			}
 		}
 
@@ -367,6 +370,9 @@ namespace SlingShot.HighAvailabilityMessaging.Agents
 			StopPublishing();
 			
 			theThread = new Thread(new ThreadStart(this.Publish));
+
+			// Clear quit event before the thread runs, so a stop that comes before its first line still ends it
+			m_quitEvent.Reset();
 
 			// Set and start
 			theThread.Name = "PublishingAgent Thread " + Environment.TickCount;

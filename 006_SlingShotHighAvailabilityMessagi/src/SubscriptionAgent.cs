@@ -1,7 +1,9 @@
 using System;
 using System.IO;
 using System.Collections;
+using System.Collections.Generic;
 using System.Threading;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 
 using RabbitMQ.Client;
@@ -214,10 +216,20 @@ namespace SlingShot.HighAvailabilityMessaging.Agents
 					// Do this so we can cast the serialized message below (which was done rabbitmq style)
 					// into the proper Frame derived format.
 					BinaryFormatter thawer = new BinaryFormatter();
+					thawer.Binder = new FrameBinder();
 					MemoryStream freezStream = new MemoryStream(deliveryArgs.Body);
 
-					// Frame is unaware of what it was receiving
-					Frame frame = (thawer.Deserialize(freezStream)) as Frame;
+					// Frame is unaware of what it was receiving; a body naming any other type is
+					// refused and goes on as no frame.
+					Frame frame = null;
+					try
+					{
+						frame = (thawer.Deserialize(freezStream)) as Frame;
+					}
+					catch(SerializationException e)
+					{
+						log.Error("Received a message that is not a frame", e);
+					}
 
 					// Send frame to inbox for processing
 					if (frameReceivedHandler != null)
@@ -276,9 +288,6 @@ namespace SlingShot.HighAvailabilityMessaging.Agents
 
 		private void Subscribe()
 		{
-			// Clear quit event
-			m_quitEvent.Reset();
-
 			try
 			{
 				autoConnection.Utilize();
@@ -288,13 +297,12 @@ namespace SlingShot.HighAvailabilityMessaging.Agents
 				// Cannot connect to message queue server (Check network settings/status.)
 			catch(Exception e)
 			{
+				// Logged, and the background thread ends here; rethrown, it would end the process.
 				log.Error("An unhandled exception occured while receiving messages", e);		
-				
-				// This will kill the background thread.
-				throw e;
 			}
 				
-			theThread = null;
+			// Cleared only while it still holds this thread, so a newer thread stays stoppable.
+			Interlocked.CompareExchange(ref theThread, null, Thread.CurrentThread);
 		}
 
 		public void StartSubscription()
@@ -305,6 +313,9 @@ namespace SlingShot.HighAvailabilityMessaging.Agents
 			StopSubscription();
 			
 			theThread = new Thread(new ThreadStart(this.Subscribe));
+
+			// Clear quit event before the thread runs, so a stop that comes before its first line still ends it
+			m_quitEvent.Reset();
 
 			// Set and start
 			theThread.Name = "SubscriptionAgent Thread " + Environment.TickCount;
@@ -334,5 +345,33 @@ namespace SlingShot.HighAvailabilityMessaging.Agents
 		}
 
 		#endregion
+
+		/// <summary>
+		/// Lets the formatter build only the frame types and the framework types their fields hold.
+		/// </summary>
+		private class FrameBinder : SerializationBinder
+		{
+			private static readonly Type[] fieldTypes = { typeof(Guid), typeof(Dictionary<string, string>),
+				typeof(KeyValuePair<string, string>), EqualityComparer<string>.Default.GetType() };
+
+			public override Type BindToType(string assemblyName, string typeName)
+			{
+				foreach (Type type in fieldTypes)
+				{
+					if (type.FullName == typeName)
+					{
+						return type;
+					}
+				}
+
+				Type frameType = typeof(Frame).Assembly.GetType(typeName);
+				if (frameType != null && frameType.Namespace == typeof(Frame).Namespace)
+				{
+					return frameType;
+				}
+
+				throw new SerializationException(string.Format("Not a frame type. [Type: {0}, {1}]", typeName, assemblyName));
+			}
+		}
 	}
 }

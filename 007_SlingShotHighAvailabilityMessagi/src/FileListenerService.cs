@@ -255,11 +255,11 @@ namespace SlingShot.HighAvailabilityMessaging.Services {
                 // Mix 4 bytes at a time into the hash
                 int bufferLength = 4;
 
-                int i = 0;
+                long i = 0;
                 using (BinaryReader binaryReader = new BinaryReader(fileStream)) {
                     while (i < fileLength) {
                         if (fileLength - i < bufferLength) {
-                            bufferLength = Convert.ToInt32(fileLength) - i;
+                            bufferLength = Convert.ToInt32(fileLength - i);
                         }
 
                         byte[] buffer = binaryReader.ReadBytes(bufferLength);
@@ -327,10 +327,10 @@ namespace SlingShot.HighAvailabilityMessaging.Services {
                     String localFilePath = Path.Combine(TempDirectory, frameFilePart.TransferId.ToString());
 
                     // Write the file frame to disk
-                    FileStream fileStream = File.Open(localFilePath, FileMode.OpenOrCreate, FileAccess.Write);
-                    fileStream.Seek(frameFilePart.Offset, SeekOrigin.Begin);
-                    fileStream.Write(frameFilePart.Payload, 0, frameFilePart.Payload.Length);
-                    fileStream.Close();
+                    using (FileStream fileStream = File.Open(localFilePath, FileMode.OpenOrCreate, FileAccess.Write)) {
+                        fileStream.Seek(frameFilePart.Offset, SeekOrigin.Begin);
+                        fileStream.Write(frameFilePart.Payload, 0, frameFilePart.Payload.Length);
+                    }
 
                     if (partReceivedHandler != null) {
                         partReceivedHandler(this, frameFilePart, replyTo);

@@ -278,7 +278,7 @@ namespace SlingShot.HighAvailabilityMessaging.Services
 
 			    Int64 fileLength = fileStream.Length;
 
-                Int32 currentByteCount = 0;
+                Int64 currentByteCount = 0;
                 using(BinaryReader binaryReader = new BinaryReader(fileStream))
                 {
                     while (currentByteCount < fileLength)
@@ -288,7 +288,7 @@ namespace SlingShot.HighAvailabilityMessaging.Services
                         // case runs once.
                         if (fileLength - currentByteCount < numberOfBytesToRead)
                         {
-                            numberOfBytesToRead = Convert.ToInt32(fileLength) - currentByteCount;
+                            numberOfBytesToRead = Convert.ToInt32(fileLength - currentByteCount);
                         }
 
                         Byte[] bytesRead = binaryReader.ReadBytes(numberOfBytesToRead);
@@ -602,11 +602,12 @@ namespace SlingShot.HighAvailabilityMessaging.Services
             FunctionLogger.Log(LOG, "FileSenderService.QueueFileForSend", filePath, destinations);
 			
 		
-            // One transfer id is shared by all destinations, so their delivered offsets accumulate
-            // under a single entry of the file's record.
-            Guid transferId = Guid.NewGuid();
+            // Each destination gets its own transfer id, so its delivered offsets are kept under its
+            // own entry of the file's record; the last destination's id is returned.
+            Guid transferId = Guid.Empty;
             foreach (String destination in destinations)
             {
+                transferId = Guid.NewGuid();
                 // An exception for one destination is logged and rethrown, so parts already queued
                 // for earlier destinations stay in the outbox and later destinations are not
                 // queued.

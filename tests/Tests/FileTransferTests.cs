@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading.Tasks;
 using SlingShot.HighAvailabilityMessaging.Services;
 using SlingShot.HighAvailabilityMessaging.Services.FileTransfer;
 using Xunit;
@@ -16,10 +17,10 @@ namespace Tests
                 exchange, queue, temp, 10, 1, 1000, received, part, null, null, null, config);
         }
 
-        static FileSenderService Sender(string exchange, string queue, string temp, FileSenderService.OnFileSentDelegate sent)
+        static FileSenderService Sender(string exchange, string queue, string temp, FileSenderService.OnFileSentDelegate sent, int partSize = 1000)
         {
             return FileSenderServiceFactory.Create(Broker.Host, Broker.User, Broker.Password, Broker.Port, "/",
-                exchange, queue, 1000, temp, 1, 1000, sent, null, null, null, null);
+                exchange, queue, partSize, temp, 1, 1000, sent, null, null, null, null);
         }
 
         static string RandomFile(string folder, int size)
@@ -32,29 +33,36 @@ namespace Tests
         }
 
         [Fact]
-        public void FileOfSeveralPartsArrivesWithTheSameBytes()
+        public void FileOfSeveralPartsArrivesWithTheSameBytesAtEachDestination()
         {
-            string exchange = Broker.Name("ft"), listenerQueue = Broker.Name("dev"), temp = Broker.TempFolder();
-            string source = RandomFile(temp, 2500);
-            string received = null; int calls = 0; long sentSize = 0;
-            FileListenerService listener = Listener(exchange, listenerQueue, temp, (s, id, name, path, replyTo, size) => { received = path; calls++; });
-            FileSenderService sender = Sender(exchange, Broker.Name("central"), temp, (s, id, name, dest, size) => sentSize = size);
-            listener.StartListening();
+            string exchange = Broker.Name("ft"), queueA = Broker.Name("dev"), queueB = Broker.Name("dev"), temp = Broker.TempFolder();
+            string source = RandomFile(temp, 2000000);
+            Dictionary<string, string> received = new Dictionary<string, string>();
+            List<string> sent = new List<string>();
+            FileListenerService.OnFileReceivedDelegate receive = (s, id, name, path, replyTo, size) => { lock (received) received.Add(s.Subscription.QueueName, path); };
+            FileListenerService listenerA = Listener(exchange, queueA, Broker.TempFolder(), receive);
+            FileListenerService listenerB = Listener(exchange, queueB, Broker.TempFolder(), receive);
+            FileSenderService sender = Sender(exchange, Broker.Name("central"), temp, (s, id, name, dest, size) => { lock (sent) sent.Add(dest + ":" + size); }, 10000);
+            listenerA.StartListening();
+            listenerB.StartListening();
             sender.StartSending();
             try
             {
-                sender.QueueFileForSend(source, new List<string> { listenerQueue });
-                Assert.True(Broker.Until(() => received != null && sentSize != 0));
-                Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(received));
-                Assert.Equal(1, calls);
-                Assert.Equal(2500, sentSize);
+                // Parts already delivered to the first destination are still sent to the second.
+                sender.QueueFileForSend(source, new List<string> { queueA, queueB });
+                Assert.True(Broker.Until(() => { lock (received) lock (sent) return received.Count == 2 && sent.Count == 2; }, 60000));
+                Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(received[queueA]));
+                Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(received[queueB]));
+                Assert.Contains(queueA + ":2000000", sent);
+                Assert.Contains(queueB + ":2000000", sent);
                 // Once every offset is delivered the upload record no longer lists the transfer.
                 Assert.Empty(ActiveUploadsOfFile.Load("data.bin", temp).ActiveUploads);
             }
             finally
             {
                 sender.StopSending();
-                listener.StopListening();
+                listenerA.StopListening();
+                listenerB.StopListening();
             }
         }
 
@@ -141,6 +149,11 @@ namespace Tests
             Assert.Equal(new List<int> { 0, 4096 }, loaded.ActiveUploads[id].DeliveredOffsets);
             Assert.Equal("Central", loaded.ActiveUploads[id].Destination);
             Assert.Empty(ActiveUploadsOfFile.Load("other.zip", temp).ActiveUploads);
+
+            // A record that cannot be written, here for want of its folder, is given up after its retries.
+            Task dump = Task.Run(() => ActiveUploadsOfFile.Dump(record, "a.zip", Path.Combine(temp, "missing")));
+            Assert.True(((IAsyncResult)dump).AsyncWaitHandle.WaitOne(20000));
+            Assert.IsAssignableFrom<IOException>(dump.Exception.InnerException);
         }
     }
 }

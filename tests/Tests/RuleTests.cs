@@ -1,6 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
 using SlingShot;
+using SlingShot.HighAvailabilityMessaging.Agents;
 using SlingShot.HighAvailabilityMessaging.MessagingTypes;
 using SlingShot.HighAvailabilityMessaging.Services.Monitor;
 using SlingShot.HighAvailabilityMessaging.Utilities;
@@ -26,6 +31,28 @@ namespace Tests
             AutoConnection unhandled = ConnectionHelpers.CreateAutoConnection(Broker.Host, Broker.User, Broker.Password, 1, "/", 0, 0);
             unhandled.ModelCallbackHandler = (s, m) => calls++;
             Assert.ThrowsAny<Exception>(() => unhandled.Utilize());
+
+            // An IOException from a live connection, such as a consumer queue closed with it, is retried and counted too.
+            AutoConnection closing = ConnectionHelpers.CreateAutoConnection(Broker.Host, Broker.User, Broker.Password, Broker.Port, "/", 1, 0, s => errors++);
+            closing.ModelCallbackHandler = (s, m) => { calls++; throw new EndOfStreamException("SharedQueue closed"); };
+            Assert.True(Task.Run(() => closing.Utilize()).Wait(20000));
+            Assert.Equal(2, calls);
+            Assert.Equal(2, errors);
+        }
+
+        [Fact]
+        public void AgentsStopRightAfterStartingAndOutliveAFailedConnection()
+        {
+            // A stop that comes before the agent's thread has begun still ends it.
+            PublishingAgent publisher = new PublishingAgent(ConnectionHelpers.CreateAutoConnection(Broker.Host, Broker.User, Broker.Password, Broker.Port, "/", 1, 1000), "x", "me");
+            Assert.True(Task.Run(() => { for (int i = 0; i < 20; i++) { publisher.StartPublishing(); publisher.StopPublishing(); } }).Wait(30000));
+
+            // With no error handler, a connection that cannot be made is logged and ends the agent's
+            // thread: nothing escapes the thread's method, which would end the process.
+            PublishingAgent failingPublisher = new PublishingAgent(ConnectionHelpers.CreateAutoConnection(Broker.Host, Broker.User, Broker.Password, 1, "/", 0, 0), "x", "me");
+            SubscriptionAgent failingSubscriber = new SubscriptionAgent(ConnectionHelpers.CreateAutoConnection(Broker.Host, Broker.User, Broker.Password, 1, "/", 0, 0), "q");
+            typeof(PublishingAgent).GetMethod("Publish", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(failingPublisher, null);
+            typeof(SubscriptionAgent).GetMethod("Subscribe", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(failingSubscriber, null);
         }
 
         [Fact]

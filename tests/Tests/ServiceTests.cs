@@ -36,6 +36,40 @@ namespace Tests
             return ReporterServiceFactory.Create(Broker.Host, Broker.User, Broker.Password, Broker.Port, "/", exchange, device, 1, 1000);
         }
 
+        /// <summary>A frame type from outside the library, which subscriptions do not build.</summary>
+        [Serializable]
+        public class OutsideFrame : Frame
+        {
+            public static int Built;
+
+            [System.Runtime.Serialization.OnDeserialized]
+            void Count(System.Runtime.Serialization.StreamingContext context) { Built++; }
+        }
+
+        [Fact]
+        public void SubscriptionBuildsOnlyTheLibrarysFrames()
+        {
+            string exchange = Broker.Name("frames");
+            List<Frame> frames = new List<Frame>();
+            SubscriptionAgent probe = Subscriber(exchange, Broker.Name("probe"), (f, r) => { lock (frames) frames.Add(f); });
+            PublishingAgent publisher = new PublishingAgent(Connection(), exchange, "sender");
+            publisher.StartPublishing();
+            try
+            {
+                publisher.AddToOutbox(new OutsideFrame());
+                publisher.AddToOutbox(new FrameHeartBeatStatus());
+                Assert.True(Broker.Until(() => { lock (frames) return frames.Count == 2; }));
+                Assert.Null(frames[0]);
+                Assert.Equal(FrameType.HeartBeatStatus, frames[1].Type);
+                Assert.Equal(0, OutsideFrame.Built);
+            }
+            finally
+            {
+                publisher.StopPublishing();
+                probe.StopSubscription();
+            }
+        }
+
         [Fact]
         public void ReporterPublishesStatusToItsExchange()
         {

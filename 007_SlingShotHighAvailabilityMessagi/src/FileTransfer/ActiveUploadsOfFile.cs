@@ -3,7 +3,8 @@
  * saves them in a fileName.uploadstatus document in a temp directory so an upload can resume in a
  * later session. ActiveUploadsOfFile maps a Guid to an ActiveUpload, which holds a destination and
  * a list of delivered offsets. Load and Dump read and write the whole map with
- * DataContractSerializer and retry after 10 ms whenever an IOException occurs.
+ * DataContractSerializer and retry after 10 ms whenever an IOException occurs, up to
+ * MAX_RETRIES times before the IOException is passed on.
  */
 using System;
 using System.Collections.Generic;
@@ -71,6 +72,11 @@ namespace SlingShot.HighAvailabilityMessaging.Services.FileTransfer
     public class ActiveUploadsOfFile
     {
         /// <summary>
+        /// Retries of a Load or Dump that meets an IOException: about a second of 10 ms pauses.
+        /// </summary>
+        private const int MAX_RETRIES = 100;
+
+        /// <summary>
         /// Get the dictionary of ActiveUpload with Key is the destination.
         /// </summary>
         public Dictionary<Guid, ActiveUpload> ActiveUploads
@@ -108,8 +114,9 @@ namespace SlingShot.HighAvailabilityMessaging.Services.FileTransfer
         /// </summary>
         /// <param name="fileName">The file name only without path.</param>
         /// <param name="tempDirectory">The directory that holds the upload status file.</param>
+        /// <param name="retry">The retries already made; callers leave it out.</param>
         /// <returns></returns>
-        public static ActiveUploadsOfFile Load(String fileName, String tempDirectory)
+        public static ActiveUploadsOfFile Load(String fileName, String tempDirectory, int retry = 0)
         {
             String uploadStatus = String.Format("{0}.uploadstatus", fileName);
             // For fileName a.dat and tempDirectory tmp the path is tmp\a.dat.uploadstatus.
@@ -134,10 +141,10 @@ namespace SlingShot.HighAvailabilityMessaging.Services.FileTransfer
                 catch(IOException)
                 {
                     // An IOException, such as the file being held open by a Dump, leads to a 10 ms
-                    // pause and a fresh Load; the retries continue for as long as the IOException
-                    // recurs.
+                    // pause and a fresh Load; after MAX_RETRIES retries it is passed on.
+                    if (retry >= MAX_RETRIES) throw;
                     System.Threading.Thread.Sleep(10);
-                    return Load(fileName, tempDirectory);
+                    return Load(fileName, tempDirectory, retry + 1);
                 }
             }
             return uploads;
@@ -149,27 +156,30 @@ namespace SlingShot.HighAvailabilityMessaging.Services.FileTransfer
         /// </summary>
         /// <param name="fileName">The file name only without path.</param>
         /// <param name="tempDirectory">The directory that holds the upload status file.</param>
-        public static void Dump(ActiveUploadsOfFile uploads, String fileName, String tempDirectory)
+        /// <param name="retry">The retries already made; callers leave it out.</param>
+        public static void Dump(ActiveUploadsOfFile uploads, String fileName, String tempDirectory, int retry = 0)
         {
             String uploadStatus = String.Format("{0}.uploadstatus", fileName);
             String path = Path.Combine(tempDirectory, uploadStatus);
             DataContractSerializer f = new DataContractSerializer(typeof(ActiveUploadsOfFile));
             try
             {
-                // FileMode.Create replaces any existing status file, so each Dump writes the full
-                // map, not an update.
-                using(Stream ss = File.Open(path, FileMode.Create, FileAccess.Write))
+                // The file is emptied only once it is open, so each Dump writes the full map, not an
+                // update; opened with FileMode.Create, Mono empties it even when a Load holding it
+                // open makes the open fail.
+                using(Stream ss = File.Open(path, FileMode.OpenOrCreate, FileAccess.Write))
                 {
+                    ss.SetLength(0);
                     f.WriteObject(ss, uploads);
                 }
             }
             catch(IOException)
             {
                 // The stream is already closed by the using block; after 10 ms the whole write
-                // starts again, repeating as long as IOException recurs, while other exceptions
-                // propagate.
+                // starts again, up to MAX_RETRIES times, while other exceptions propagate.
+                if (retry >= MAX_RETRIES) throw;
                 System.Threading.Thread.Sleep(10);
-                Dump(uploads, fileName, tempDirectory);
+                Dump(uploads, fileName, tempDirectory, retry + 1);
             }
         }
     }

@@ -6,9 +6,9 @@ using SlingShot.HighAvailabilityMessaging.MessagingTypes;
 namespace SlingShot.HighAvailabilityMessaging.Services.Monitor
 {
     /// <summary>
-    /// Tracks known devices by name, with the time each was last seen. Insertions into the
-    /// dictionary are made under a lock on the dictionary. Timestamp refreshes lock only the single
-    /// entry being changed.
+    /// Tracks known devices by name, with the time each was last seen. Lookups and insertions are
+    /// made under a lock on the dictionary. Timestamp refreshes also lock the single entry being
+    /// changed.
     /// </summary>
     public class ActiveConnections
     {
@@ -30,14 +30,14 @@ namespace SlingShot.HighAvailabilityMessaging.Services.Monitor
                 return;
 
             DeviceConnectionInfo deviceInfo = null;
-            if (!m_ActiveConnections.TryGetValue(deviceName, out deviceInfo))
+            lock (m_ActiveConnections)
             {
-                deviceInfo = new DeviceConnectionInfo();
-                deviceInfo.DeviceName = deviceName;
-                deviceInfo.LastUpdatedTime = DateTime.Now;
-
-                lock (m_ActiveConnections)
+                if (!m_ActiveConnections.TryGetValue(deviceName, out deviceInfo))
                 {
+                    deviceInfo = new DeviceConnectionInfo();
+                    deviceInfo.DeviceName = deviceName;
+                    deviceInfo.LastUpdatedTime = DateTime.Now;
+
                     m_ActiveConnections[deviceName] = deviceInfo;
                 }
             }
@@ -53,24 +53,24 @@ namespace SlingShot.HighAvailabilityMessaging.Services.Monitor
                 return;
 
             DeviceConnectionInfo deviceInfo = null;
-            if (!m_ActiveConnections.TryGetValue(deviceName, out deviceInfo))
+            lock (m_ActiveConnections)
             {
-                deviceInfo = new DeviceConnectionInfo();
-                deviceInfo.DeviceName = deviceName;
-                deviceInfo.LastUpdatedTime = DateTime.Now;
-
-                lock (m_ActiveConnections)
+                if (!m_ActiveConnections.TryGetValue(deviceName, out deviceInfo))
                 {
+                    deviceInfo = new DeviceConnectionInfo();
+                    deviceInfo.DeviceName = deviceName;
+                    deviceInfo.LastUpdatedTime = DateTime.Now;
+
                     m_ActiveConnections[deviceName] = deviceInfo;
                 }
-            }
-            else
-            {
-                // The lock is on this device's entry, not on the dictionary, so refreshes for
-                // different devices do not block each other.
-                lock (deviceInfo)
+                else
                 {
-                    deviceInfo.LastUpdatedTime = DateTime.Now;
+                    // The entry is shared with callers of GetConnections, so its own lock is
+                    // taken as well.
+                    lock (deviceInfo)
+                    {
+                        deviceInfo.LastUpdatedTime = DateTime.Now;
+                    }
                 }
             }
         }
@@ -81,13 +81,14 @@ namespace SlingShot.HighAvailabilityMessaging.Services.Monitor
         /// </summary>
         public DeviceConnectionInfo[] GetConnections()
         {
-            // The array is sized from the count taken before the lock is acquired.
+            // The array is sized again under the lock, as a device may have been added meanwhile.
             DeviceConnectionInfo[] activeConnections = new DeviceConnectionInfo[m_ActiveConnections.Count];
             if (m_ActiveConnections.Count > 0)
             {
                 int index = 0;
                 lock (m_ActiveConnections)
                 {
+                    activeConnections = new DeviceConnectionInfo[m_ActiveConnections.Count];
                     index = 0;
                     foreach (DeviceConnectionInfo connectionInfo in m_ActiveConnections.Values)
                     {

@@ -4,8 +4,8 @@
  * picks how counts, sizes and status change: new entries start as Sending, finished sending moves
  * them to Sent or SentAndReceiving, and receiving progress ends in Completed. Completed entries
  * stay until one of the ClearCompletedFiles overloads removes them, and GetActiveFiles hands out
- * an array of the current entries. Adds and removals lock the dictionary, while field updates lock
- * the single FileTransferInfo being changed.
+ * an array of the current entries. Lookups, adds, removals and walks lock the dictionary, while
+ * field updates lock the single FileTransferInfo being changed.
  */
 using System;
 using System.Collections.Generic;
@@ -117,9 +117,10 @@ namespace SlingShot.HighAvailabilityMessaging.Services.Monitor
             FileTransferInfo[] activeFiles = new FileTransferInfo[m_ActiveTransferFiles.Count];
             if(m_ActiveTransferFiles.Count > 0)
             {
-                //Lock the whole active transfer files, and copy to array.
+                //Lock the whole active transfer files, size the array again and copy to it.
                 lock(m_ActiveTransferFiles)
                 {
+                    activeFiles = new FileTransferInfo[m_ActiveTransferFiles.Count];
                     Int32 i = 0;
                     foreach(FileTransferInfo fileTransfer in m_ActiveTransferFiles.Values)
                     {
@@ -141,13 +142,16 @@ namespace SlingShot.HighAvailabilityMessaging.Services.Monitor
         private List<Guid> GetRemovedKeys()
         {
             List<Guid> removedKeys = new List<Guid>();
-            foreach(FileTransferInfo transferInfo in m_ActiveTransferFiles.Values)
+            lock(m_ActiveTransferFiles)
             {
-                // Only Completed counts; a transfer that stopped at Sent or SentAndReceiving stays
-                // in the table through both clear methods.
-                if(transferInfo.Status == FileStatus.Completed)
+                foreach(FileTransferInfo transferInfo in m_ActiveTransferFiles.Values)
                 {
-                    removedKeys.Add(transferInfo.TransferId);
+                    // Only Completed counts; a transfer that stopped at Sent or SentAndReceiving stays
+                    // in the table through both clear methods.
+                    if(transferInfo.Status == FileStatus.Completed)
+                    {
+                        removedKeys.Add(transferInfo.TransferId);
+                    }
                 }
             }
             return removedKeys;
@@ -163,14 +167,17 @@ namespace SlingShot.HighAvailabilityMessaging.Services.Monitor
         private List<Guid> GetRemovedKeys(DateTime expiredTime)
         {
             List<Guid> removedKeys = new List<Guid>();
-            foreach(FileTransferInfo transferInfo in m_ActiveTransferFiles.Values)
+            lock(m_ActiveTransferFiles)
             {
-                // The cutoff is inclusive: with a cutoff of 10:00, a Completed entry last updated
-                // at exactly 10:00 is removed and one updated at 10:01 stays.
-                if(transferInfo.Status == FileStatus.Completed 
-                    && transferInfo.LastUpdatedTime <= expiredTime)
+                foreach(FileTransferInfo transferInfo in m_ActiveTransferFiles.Values)
                 {
-                    removedKeys.Add(transferInfo.TransferId);
+                    // The cutoff is inclusive: with a cutoff of 10:00, a Completed entry last updated
+                    // at exactly 10:00 is removed and one updated at 10:01 stays.
+                    if(transferInfo.Status == FileStatus.Completed 
+                        && transferInfo.LastUpdatedTime <= expiredTime)
+                    {
+                        removedKeys.Add(transferInfo.TransferId);
+                    }
                 }
             }
             return removedKeys;
@@ -331,26 +338,27 @@ namespace SlingShot.HighAvailabilityMessaging.Services.Monitor
         private FileTransferInfo GetFileTransferInfo(FrameFileStatus fileStatus, string reporter)
         {
             FileTransferInfo transferInfo = null;
-            if(!m_ActiveTransferFiles.TryGetValue(fileStatus.TransferId, out transferInfo))
+            //Lock the content when looking up and adding a new record, avoid corruptting the Dictionary
+            //and give two frames of a new transfer one record
+            lock(m_ActiveTransferFiles)
             {
-                // Insert a new fileTransfer
-                transferInfo = new FileTransferInfo();
-                transferInfo.TransferId = fileStatus.TransferId;
-                transferInfo.FileName = fileStatus.FileName;
-                // FileSize is taken from the first frame only; later frames do not change it, and
-                // every later size is capped against this value.
-                transferInfo.FileSize = fileStatus.FileSize;
-                transferInfo.Message = fileStatus.StatusMessage;
-                transferInfo.BeginSentTime = transferInfo.LastUpdatedTime = DateTime.Now;
-                transferInfo.SentCount = transferInfo.ReceivedCount = 0;
-                transferInfo.Status = FileStatus.Sending;
-                // The reporter is the replyTo of the frame that creates the entry; later frames
-                // from other reporters do not change it.
-                transferInfo.Reporter = reporter;
-
-                //Lock the content when adding a new record, avoid corruptting the Dictionary
-                lock(m_ActiveTransferFiles)
+                if(!m_ActiveTransferFiles.TryGetValue(fileStatus.TransferId, out transferInfo))
                 {
+                    // Insert a new fileTransfer
+                    transferInfo = new FileTransferInfo();
+                    transferInfo.TransferId = fileStatus.TransferId;
+                    transferInfo.FileName = fileStatus.FileName;
+                    // FileSize is taken from the first frame only; later frames do not change it, and
+                    // every later size is capped against this value.
+                    transferInfo.FileSize = fileStatus.FileSize;
+                    transferInfo.Message = fileStatus.StatusMessage;
+                    transferInfo.BeginSentTime = transferInfo.LastUpdatedTime = DateTime.Now;
+                    transferInfo.SentCount = transferInfo.ReceivedCount = 0;
+                    transferInfo.Status = FileStatus.Sending;
+                    // The reporter is the replyTo of the frame that creates the entry; later frames
+                    // from other reporters do not change it.
+                    transferInfo.Reporter = reporter;
+
                     // The indexer is used rather than Add, so a second insert for the same ID
                     // overwrites instead of throwing.
                     m_ActiveTransferFiles[fileStatus.TransferId] = transferInfo;

@@ -42,8 +42,9 @@ namespace SlingShot.HighAvailabilityMessaging.Utilities
         public delegate void ConnectionErrorDelegate(AutoConnection sender);
 
         /// <summary>
-        /// Counts the retries already granted and is compared with maxConnectionAttempts. With a
-        /// maximum of 3, the run is tried up to four times before the failure is surfaced.
+        /// Counts the retries already granted in this Utilize call and is compared with
+        /// maxConnectionAttempts. With a maximum of 3, the run is tried up to four times before the
+        /// failure is surfaced.
         /// </summary>
         private int connectionAttempt;
         private ModelCallbackDelegate modelCallbackHandler;
@@ -234,6 +235,8 @@ namespace SlingShot.HighAvailabilityMessaging.Utilities
             // callback, after StopAutoConnecting, or after the error handler is told that the
             // attempts ran out.
             running = true;
+            // Each call gets the full number of retries.
+            connectionAttempt = 0;
             while (running)
             {
                 try
@@ -252,10 +255,10 @@ namespace SlingShot.HighAvailabilityMessaging.Utilities
                 }
                 catch (IOException ex)
                 {
-                    // An IOException counts as a connection failure only when it wraps a
-                    // SocketException.
-                    if (ex.InnerException is SocketException)
-                        HandleConnectionError(ex);
+                    // An IOException counts as a connection failure whether or not it wraps a
+                    // SocketException: a consumer's queue closed with its connection throws an
+                    // EndOfStreamException.
+                    HandleConnectionError(ex);
                 }
                 catch (OperationInterruptedException ex)
                 {
