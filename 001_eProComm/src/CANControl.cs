@@ -83,12 +83,13 @@ namespace eProComm
 
         private void InitializeComponent()
         {
+            this.components = new System.ComponentModel.Container();
             this.listBoxCAN = new System.Windows.Forms.ListBox();
-            this.updateTimer = new System.Windows.Forms.Timer();
+            this.updateTimer = new System.Windows.Forms.Timer(this.components);
             this.txtAddress = new System.Windows.Forms.TextBox();
             this.txtMessage = new System.Windows.Forms.TextBox();
             this.txtRepeat = new System.Windows.Forms.TextBox();
-            this.sendTimer = new System.Windows.Forms.Timer();
+            this.sendTimer = new System.Windows.Forms.Timer(this.components);
             this.btnMessage = new Raven.Controls.ButtonEx();
             this.btnClear = new Raven.Controls.ButtonEx();
             this.btnScroll = new Raven.Controls.ButtonEx();
@@ -454,6 +455,7 @@ namespace eProComm
                 vKeyboard.AllowAlpha = false;
             // Modal, so this handler returns only after the keypad closes.
             vKeyboard.ShowDialog();
+            vKeyboard.Dispose();
         }
 
         private void updateTimer_Tick( object sender, EventArgs e )
@@ -526,7 +528,9 @@ namespace eProComm
                                     }
                                 }
 
-                                // see if we need to filter the data mask
+                                // see if we need to filter the data mask; a data match shows only
+                                // a message that the ID rules above kept
+                                bool idDisplay = display;
                                 if( options.canDataList.Count > 0 )
                                 {
                                     display = false;
@@ -536,7 +540,7 @@ namespace eProComm
                                 {
                                     if( dataString.IndexOf( entry.ToUpper() ) >= 0 )
                                     {
-                                        display = true;
+                                        display = idDisplay;
                                         break;
                                     }
                                 }

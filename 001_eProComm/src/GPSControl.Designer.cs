@@ -28,8 +28,9 @@ namespace eProComm
         /// </summary>
         private void InitializeComponent()
         {
+            this.components = new System.ComponentModel.Container();
             this.listBoxGPS = new System.Windows.Forms.ListBox();
-            this.updateTimer = new System.Windows.Forms.Timer();
+            this.updateTimer = new System.Windows.Forms.Timer(this.components);
             this.btnClear = new Raven.Controls.ButtonEx();
             this.btnTracking = new Raven.Controls.ButtonEx();
             this.btnPlayPause = new Raven.Controls.ButtonEx();

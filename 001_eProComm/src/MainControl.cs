@@ -164,9 +164,13 @@ namespace eProComm
                     else
                     {
                         // Closing flushes the buffered lines to the file, and setting the field to
-                        // null stops the listener from writing further lines.
-                        Program.theServer.canWriter.Close();
-                        Program.theServer.canWriter = null;
+                        // null stops the listener from writing further lines; the list's lock keeps
+                        // the listener from writing meanwhile.
+                        lock (Program.theServer.canStringList)
+                        {
+                            Program.theServer.canWriter.Close();
+                            Program.theServer.canWriter = null;
+                        }
                         MessageBox.Show("Recording to CANoutput.txt has stopped",
                                         "Stopped Recording CAN Output");
                     }
@@ -189,8 +193,11 @@ namespace eProComm
                     }
                     else
                     {
-                        Program.theServer.gpsWriter.Close();
-                        Program.theServer.gpsWriter = null;
+                        lock (Program.theServer.gpsStringList)
+                        {
+                            Program.theServer.gpsWriter.Close();
+                            Program.theServer.gpsWriter = null;
+                        }
                         MessageBox.Show("Recording to GPSoutput.txt has stopped",
                                         "Stopped Recording GPS Output");
                     }

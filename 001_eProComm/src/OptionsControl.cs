@@ -370,6 +370,7 @@ namespace eProComm
             labelCAN.Focus();
             HexPad hexPad = new HexPad(((TextBox)sender));
             hexPad.ShowDialog();
+            hexPad.Dispose();
 
             SaveOptions();
         }
@@ -383,6 +384,7 @@ namespace eProComm
             labelGPS.Focus();
             AlphaPad alphaPad = new AlphaPad(((TextBox)sender));
             alphaPad.ShowDialog();
+            alphaPad.Dispose();
 
             SaveOptions();
         }

@@ -46,7 +46,8 @@ namespace eProComm
 
         /// <summary>
         /// Set and cleared by the UI thread. While a writer is non-null, its listener writes each
-        /// received line to it followed by "\n".
+        /// received line to it followed by "\n". Both sides hold the matching string list's lock,
+        /// so a writer is not closed during a write.
         /// </summary>
         public StreamWriter canWriter;
         public StreamWriter gpsWriter;
@@ -71,8 +72,8 @@ namespace eProComm
         public void Stop()
         {
             quitThreads = true;
-            // Each Join returns only after that thread leaves its loops, which happens once any
-            // blocking Read it is in has returned.
+            // Each Join returns once that thread leaves its loops; a connected client is polled
+            // for data every 100 ms, so a silent one does not hold its thread.
             canListenThread.Join();
             gpsListenThread.Join();
         }
@@ -111,7 +112,9 @@ namespace eProComm
                                 // Reads in after any carried-over bytes, so the start of the
                                 // buffer holds the partial packet and size becomes the number of
                                 // unconsumed bytes from index i. A zero-byte read means the client
-                                // closed the connection.
+                                // closed the connection. Waiting at most 100 ms for data lets
+                                // the loop see quitThreads while the client is silent.
+                                if (!canClient.Client.Poll(100000, SelectMode.SelectRead)) continue;
                                 int size = canClient.GetStream().Read(bytes, remainder, BLOCK_SIZE - remainder);
                                 int i = 0;
                                 if (size == 0) break;
@@ -161,10 +164,13 @@ namespace eProComm
                                                 msgID, bytes[i + 5], bytes[i + 6], bytes[i + 7], bytes[i + 8],
                                                 bytes[i + 9], bytes[i + 10], bytes[i + 11], bytes[i + 12]).ToUpper();
 
-                                            if (canWriter != null)
+                                            lock (canStringList)
                                             {
-                                                canWriter.Write(message);
-                                                canWriter.Write("\n");
+                                                if (canWriter != null)
+                                                {
+                                                    canWriter.Write(message);
+                                                    canWriter.Write("\n");
+                                                }
                                             }
 
                                             lock (canStringList)
@@ -242,6 +248,7 @@ namespace eProComm
                             // loop to receive all the data sent by the client
                             try
                             {
+                                if (!gpsClient.Client.Poll(100000, SelectMode.SelectRead)) continue;
                                 int size = gpsClient.GetStream().Read(bytes, remainder, BLOCK_SIZE - remainder);
                                 int i = 0;
                                 if (size == 0) break;
@@ -262,10 +269,13 @@ namespace eProComm
                                     if (length <= size)
                                     {
                                         string message = Encoding.UTF8.GetString(bytes, i + 1, length - 1).ToUpper();
-                                        if (gpsWriter != null)
+                                        lock (gpsStringList)
                                         {
-                                            gpsWriter.Write(message);
-                                            gpsWriter.Write("\n");
+                                            if (gpsWriter != null)
+                                            {
+                                                gpsWriter.Write(message);
+                                                gpsWriter.Write("\n");
+                                            }
                                         }
 
                                         lock (gpsStringList)
@@ -322,11 +332,16 @@ namespace eProComm
         /// </summary>
         public bool WriteCanMessage(uint msgAddress, Byte[] msgBody)
         {
-            if (canClient != null)
+            // The listener thread closes and clears canClient when its client leaves, so the
+            // client is read once, and one closed meanwhile counts as no client.
+            TcpClient client = canClient;
+            if (client != null)
             {
-                if (canClient.GetStream() != null)
+                NetworkStream stream = null;
+                try { stream = client.GetStream(); } catch { }
+                if (stream != null)
                 {
-                    if (canClient.GetStream().CanWrite)
+                    if (stream.CanWrite)
                     {
                         // Layout: length 14 at index 0, the ID most significant byte first at 1 to
                         // 4, the body at 5 to 12 and the checksum at 13, matching how the listener
@@ -364,7 +379,7 @@ namespace eProComm
                         // attempt the message transmission
                         try
                         {
-                            canClient.GetStream().Write(data, 0, 14);
+                            stream.Write(data, 0, 14);
                         }
                         catch
                         {

@@ -54,6 +54,25 @@ namespace eProComm.Tests
         }
 
         [Fact]
+        public void ServerStopsWhileItsClientsAreSilent()
+        {
+            using (TcpClient can = App.Connect(8725))
+            using (TcpClient gps = App.Connect(8726))
+            {
+                Assert.True(App.Until(() => App.Field<TcpClient>(Program.theServer, "canClient") != null));
+                Thread.Sleep(300);
+                Thread stop = new Thread(Program.theServer.Stop);
+                stop.Start();
+                bool stopped = stop.Join(5000);
+                can.Close();
+                gps.Close();
+                stop.Join();
+                Program.theServer.Start();
+                Assert.True(stopped);
+            }
+        }
+
+        [Fact]
         public void PauseScrollClearAndMessageButtons()
         {
             ButtonEx pause = App.Field<ButtonEx>(can, "btnPlayPause");

@@ -100,6 +100,20 @@ namespace eProComm.Tests
                 Assert.True(App.Until(() => app.Lines(canList).Count == 3));
                 Assert.StartsWith("RX 00000456 00 11 CC", app.Lines(canList)[2]);
 
+                // An ID the ignore rule drops stays hidden when its data matches.
+                Tab("btnOptions");
+                app.Tap(options.txtCAN2);
+                app.Type("456");
+                app.Tap(options.btnCAN2);
+                app.Tap(options.btnCAN2);
+                Assert.True(App.Until(() => app.Ui(() => options.btnCAN2.Text) == "ID Ignore"));
+                Tab("btnCAN");
+                App.Write(can, App.Can(0x456, "0011CC"), App.Can(0x789, "11CC"));
+                Assert.True(App.Until(() => app.Lines(canList).Count >= 4));
+                Thread.Sleep(500);
+                Assert.Equal(4, app.Lines(canList).Count);
+                Assert.StartsWith("RX 00000789 11 CC", app.Lines(canList)[3]);
+
                 app.Press(options.btnCAN1);
                 Assert.Equal("Off", app.Ui(() => options.btnCAN1.Text));
                 Assert.Empty(options.canDataList);
