@@ -45,8 +45,10 @@ namespace Tests
         [Fact]
         public void ConfigIsLoadedFromBothFilesAndSavedSplit()
         {
+            // An add element of another kind, before appSettings, is passed over.
             string config = File.ReadAllText(Wireless + "TransportManager.exe.config")
-                .Replace("<add key=\"MessageCheckInterval\" value=\"1000\" />", "<add key=\"device-id\" value=\"OLD\" />");
+                .Replace("<add key=\"MessageCheckInterval\" value=\"1000\" />", "<add key=\"device-id\" value=\"OLD\" />")
+                .Replace("<appSettings>", "<system.diagnostics><trace><listeners><add name=\"console\" /></listeners></trace></system.diagnostics><appSettings>");
             File.WriteAllText(Wireless + "TransportManager.exe.config", config);
             File.WriteAllText(Wireless + "settings.xml", "<settings><device-id>NEW</device-id></settings>");
 
@@ -111,6 +113,8 @@ namespace Tests
             Assert.Equal("Prescription", manifest.GetString("PackageType", "unknown"));
             Assert.Equal(3, manifest.GetInt("Version", 0));
             Assert.Equal("unknown", manifest.GetString("Missing", "unknown"));
+            Assert.True(manifest.SaveAs("manifest-copy.txt"));
+            Assert.Contains("PackageType=Prescription", File.ReadAllText("manifest-copy.txt"));
         }
 
         [Fact]
@@ -126,6 +130,16 @@ namespace Tests
             Assert.True(history.IndexOf("f26.zip") < history.IndexOf("f25.zip"));
             Assert.Contains("f2.zip", history);
             Assert.DoesNotContain("f1.zip", history);
+
+            // An empty field is written as an empty element, and the entries after it read back.
+            TransferHistoryXML.AddFileToList("plain", "date", "1", "", "download");
+            TransferHistoryXML.SaveTxRecvHistoryFile();
+            TransferHistoryXML.AddFileToList("unsaved.zip", "date", "1", "type", "upload");
+            TransferedFile[] read = new TransferHistoryXML().GetFileList();
+            Assert.Equal("", read[0].fileType);
+            Assert.Equal("download", read[0].transferDirection);
+            Assert.Equal("f26.zip", read[1].fileName);
+            Assert.Equal("f3.zip", read[24].fileName);
         }
 
         [Fact]

@@ -76,6 +76,11 @@ namespace Tests
                 run.Send(RegisterNow);
                 Assert.True(run.ConsoleGets(InProgress, Failed, TransferComplete));
                 Assert.Contains("<device-id>ERROR</device-id>", run.Settings());
+                // The error marker does not count as registered: a status request is only logged.
+                run.Send(StatusRequest);
+                run.Send(RegisterNow);
+                Assert.True(run.ConsoleGets(InProgress, Failed, TransferComplete, InProgress, Failed, TransferComplete));
+                lock (run.ConsoleMessages) Assert.DoesNotContain(Registered, run.ConsoleMessages);
             }
         }
     }

@@ -252,10 +252,11 @@ namespace CompactFrameworkTransportManager
         statusTimer.Interval = Convert.ToInt32(GlobalInfo.appConfig.StatusFilePollInterval);
 		
         log.Write(MessageHeader.MESSAGE, "Device ID: " + GlobalInfo.appConfig.DeviceID);
-        // A non-empty stored device id counts as registered. The steps below are the same ones
-        // GetRegistration takes after a successful registration: the console is told first, then
-        // transfer is initialized, then status text is requested and the status timer starts.
-        if (GlobalInfo.appConfig.DeviceID != null && GlobalInfo.appConfig.DeviceID != "")
+        // A non-empty stored device id other than the ERROR marker of a failed registration counts
+        // as registered. The steps below are the same ones GetRegistration takes after a
+        // successful registration: the console is told first, then transfer is initialized, then
+        // status text is requested and the status timer starts.
+        if (GlobalInfo.appConfig.DeviceID != null && GlobalInfo.appConfig.DeviceID != "" && GlobalInfo.appConfig.DeviceID != "ERROR")
         {
             log.Write(MessageHeader.MESSAGE, "Message Sent: WM_MACHINE_IS_REGISTERED_TM_FCA");
             SendMessage(GlobalInfo.fieldComputer, (uint)msgTMtoFC.Registered, "");
@@ -551,9 +552,7 @@ namespace CompactFrameworkTransportManager
         {
           GlobalInfo.appConfig.DeviceID = "ERROR";
           GlobalInfo.appConfig.RegistrationID = "ERROR";
-          // Braces are doubled, so an error text containing "{0}" is passed to log.Write as
-          // "{{0}}".
-          string errorMessage = ex.Message.Replace("{", "{{").Replace("}", "}}");
+          string errorMessage = ex.Message;
           log.Write(MessageHeader.ERROR, "ERROR: " + errorMessage);
           log.Write(MessageHeader.MESSAGE, "Sending Message: WM_REGISTER_FAILED_TM_FCA");
           SendMessage(GlobalInfo .fieldComputer, (uint)msgTMtoFC.RegisterFailed, "");
@@ -570,9 +569,8 @@ namespace CompactFrameworkTransportManager
       /// </summary>
       public void CheckRegistration()
       {
-        // This is the same non-empty test the constructor uses to decide that the device is
-        // registered.
-        if (GlobalInfo.appConfig.DeviceID != null && GlobalInfo.appConfig.DeviceID != "")
+        // This is the same test the constructor uses to decide that the device is registered.
+        if (GlobalInfo.appConfig.DeviceID != null && GlobalInfo.appConfig.DeviceID != "" && GlobalInfo.appConfig.DeviceID != "ERROR")
         { 
           log.Write(MessageHeader.MESSAGE, "Sending Message: WM_MACHINE_IS_REGISTERED_TM_FCA"); 
           SendMessage(GlobalInfo.fieldComputer, (uint)msgTMtoFC.Registered, "");

@@ -40,16 +40,17 @@ namespace CompactFrameworkTransportManager
             lock (locker)
             {
                 // ERROR maps to error; MESSAGE, MODEM, STATUS and TRANSFER map to info; TEST,
-                // TRACE and any other header map to debug.
+                // TRACE and any other header map to debug. The text is logged as it is, braces
+                // included, not as a format.
                 switch(type){
-                    case MessageHeader.ERROR: log.ErrorFormat(outString); break;
-                    case MessageHeader.MESSAGE: log.InfoFormat(outString); break;
-                    case MessageHeader.MODEM: log.InfoFormat(outString); break;
-                    case MessageHeader.STATUS: log.InfoFormat(outString); break;
-                    case MessageHeader.TEST: log.DebugFormat(outString); break;
-                    case MessageHeader.TRACE: log.DebugFormat(outString); break;
-                    case MessageHeader.TRANSFER: log.InfoFormat(outString); break;
-                    default: log.DebugFormat(outString); break;
+                    case MessageHeader.ERROR: log.Error(outString); break;
+                    case MessageHeader.MESSAGE: log.Info(outString); break;
+                    case MessageHeader.MODEM: log.Info(outString); break;
+                    case MessageHeader.STATUS: log.Info(outString); break;
+                    case MessageHeader.TEST: log.Debug(outString); break;
+                    case MessageHeader.TRACE: log.Debug(outString); break;
+                    case MessageHeader.TRANSFER: log.Info(outString); break;
+                    default: log.Debug(outString); break;
                 }
             }
             // Displayed outside the lock, and only when DebugMode is exactly "true".

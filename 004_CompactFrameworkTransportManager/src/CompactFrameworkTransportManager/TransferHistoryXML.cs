@@ -63,25 +63,29 @@ namespace CompactFrameworkTransportManager {
             }
 
             XmlTextWriter writer = new XmlTextWriter(new StreamWriter(GlobalInfo.fileTransferHistoryXmlFile, false, Encoding.Unicode));
-            writer.Formatting = Formatting.Indented;
-            writer.WriteStartElement("fileTransferHistory");
+            try {
+                writer.Formatting = Formatting.Indented;
+                writer.WriteStartElement("fileTransferHistory");
 
-            if (fileList != null && fileList.Length > 0) {
-                for (int i = 0; i < fileList.Length && fileList[i] != null; i++) {
+                if (fileList != null && fileList.Length > 0) {
+                    for (int i = 0; i < fileList.Length && fileList[i] != null; i++) {
 
-                    writer.WriteStartElement("file");
-                    writer.WriteElementString("name", fileList[i].fileName);
-                    writer.WriteElementString("date", fileList[i].date);
-                    writer.WriteElementString("fileSize", fileList[i].fileSize);
-                    writer.WriteElementString("fileType", fileList[i].fileType);
-                    writer.WriteElementString("transferDirection", fileList[i].transferDirection);
-                    writer.WriteEndElement();
+                        writer.WriteStartElement("file");
+                        writer.WriteElementString("name", fileList[i].fileName);
+                        writer.WriteElementString("date", fileList[i].date);
+                        writer.WriteElementString("fileSize", fileList[i].fileSize);
+                        writer.WriteElementString("fileType", fileList[i].fileType);
+                        writer.WriteElementString("transferDirection", fileList[i].transferDirection);
+                        writer.WriteEndElement();
+                    }
                 }
-            }
 
-            writer.WriteEndElement();
-            writer.Flush();
-            writer.Close();
+                writer.WriteEndElement();
+                writer.Flush();
+            } finally {
+                // Closed even when a write fails, so the file is not left locked for later saves.
+                writer.Close();
+            }
         }
 
 
@@ -167,29 +171,34 @@ namespace CompactFrameworkTransportManager {
             }
 
             int vipFileIndex = -1;
-            while (reader.Read()) {
-                System.Xml.XmlNodeType nType = reader.NodeType;
-                if (nType == System.Xml.XmlNodeType.Element) {
-                    if (reader.Name == "file") {
-                        vipFileIndex++; //increment the index of the file attributes
-                        fileList[vipFileIndex] = new TransferedFile();
-                    }
-                    if (reader.Name == "name") {
-                        fileList[vipFileIndex].fileName = ReadNodeValue(reader, reader.Name);
-                    }
-                    else if (reader.Name == "date") {
-                        fileList[vipFileIndex].date = ReadNodeValue(reader, reader.Name);
-                    }
-                    else if (reader.Name == "fileSize") {
-                        fileList[vipFileIndex].fileSize = ReadNodeValue(reader, reader.Name);
-                    }
-                    else if (reader.Name == "fileType") {
-                        fileList[vipFileIndex].fileType = ReadNodeValue(reader, reader.Name);
-                    }
-                    else if (reader.Name == "transferDirection") {
-                        fileList[vipFileIndex].transferDirection = ReadNodeValue(reader, reader.Name);
+            try {
+                while (reader.Read()) {
+                    System.Xml.XmlNodeType nType = reader.NodeType;
+                    if (nType == System.Xml.XmlNodeType.Element) {
+                        if (reader.Name == "file") {
+                            vipFileIndex++; //increment the index of the file attributes
+                            fileList[vipFileIndex] = new TransferedFile();
+                        }
+                        if (reader.Name == "name") {
+                            fileList[vipFileIndex].fileName = ReadNodeValue(reader, reader.Name);
+                        }
+                        else if (reader.Name == "date") {
+                            fileList[vipFileIndex].date = ReadNodeValue(reader, reader.Name);
+                        }
+                        else if (reader.Name == "fileSize") {
+                            fileList[vipFileIndex].fileSize = ReadNodeValue(reader, reader.Name);
+                        }
+                        else if (reader.Name == "fileType") {
+                            fileList[vipFileIndex].fileType = ReadNodeValue(reader, reader.Name);
+                        }
+                        else if (reader.Name == "transferDirection") {
+                            fileList[vipFileIndex].transferDirection = ReadNodeValue(reader, reader.Name);
+                        }
                     }
                 }
+            } catch (XmlException) {
+                // A file cut short or broken after the root keeps the entries read before the
+                // fault; the next save writes the list out whole again.
             }
 
             //Close the reader.
@@ -200,10 +209,13 @@ namespace CompactFrameworkTransportManager {
         /// <summary>
         /// Reads forward from a start tag to its matching end tag and returns the last text seen:
         /// for &lt;date&gt;x&lt;/date&gt; it returns "x". Any other node type in between, such as a
-        /// comment, sets the result to null until more text follows.
+        /// comment, sets the result to null until more text follows. An empty element, such as the
+        /// &lt;fileType /&gt; written for an empty field, has no end tag and gives an empty string.
         /// </summary>
         private string ReadNodeValue(XmlTextReader reader, string tag) {
             string inValue = string.Empty; ;
+            if (reader.IsEmptyElement)
+                return inValue;
             while (reader.Read()) {
                 switch (reader.NodeType) {
                     case System.Xml.XmlNodeType.Text:

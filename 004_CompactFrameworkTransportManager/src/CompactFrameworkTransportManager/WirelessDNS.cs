@@ -182,38 +182,44 @@ namespace CompactFrameworkTransportManager
                 return;
             }
 
-            while (reader.Read())
+            // The reader is closed even when content that is not well-formed stops the read.
+            try
             {
-                nodeType = reader.NodeType;
-
-                if (nodeType == XmlNodeType.Element)
+                while (reader.Read())
                 {
-                    if (reader.Name == "site")
-                    {
-                        siteID++;
-                        // A fresh entry replaces whatever the slot held, so a reread refills the
-                        // shared table in document order.
-                        siteList[siteID] = new WirelessDNSName();
-                    }
+                    nodeType = reader.NodeType;
 
-                    if (reader.Name == "name")
+                    if (nodeType == XmlNodeType.Element)
                     {
-                        // ReadNodeValue reads through the element's end tag, so the outer loop
-                        // resumes after that element.
-                        siteList[siteID].name = ReadNodeValue(reader, reader.Name);
-                    }
-                    else if (reader.Name == "address")
-                    {
-                        siteList[siteID].address = ReadNodeValue(reader, reader.Name);
-                    }
-                    else if (reader.Name == "status")
-                    {
-                        siteList[siteID].status = ReadNodeValue(reader, reader.Name);
+                        if (reader.Name == "site")
+                        {
+                            siteID++;
+                            // A fresh entry replaces whatever the slot held, so a reread refills the
+                            // shared table in document order.
+                            siteList[siteID] = new WirelessDNSName();
+                        }
+
+                        if (reader.Name == "name")
+                        {
+                            // ReadNodeValue reads through the element's end tag, so the outer loop
+                            // resumes after that element.
+                            siteList[siteID].name = ReadNodeValue(reader, reader.Name);
+                        }
+                        else if (reader.Name == "address")
+                        {
+                            siteList[siteID].address = ReadNodeValue(reader, reader.Name);
+                        }
+                        else if (reader.Name == "status")
+                        {
+                            siteList[siteID].status = ReadNodeValue(reader, reader.Name);
+                        }
                     }
                 }
             }
-
-            reader.Close();
+            finally
+            {
+                reader.Close();
+            }
             reader = null;
         }
 

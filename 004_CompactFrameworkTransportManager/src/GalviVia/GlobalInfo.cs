@@ -149,6 +149,7 @@ namespace GalviVia {
             string file = FileTransferFolder[GetPlatformID()] + @"\SERVER.txt";
             if (File.Exists(file)) {
                 StreamReader r = new StreamReader(file);
+                r.Close();
 
             }
             return null;

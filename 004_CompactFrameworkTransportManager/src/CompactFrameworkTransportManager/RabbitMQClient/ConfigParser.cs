@@ -225,6 +225,7 @@ namespace CompactFrameworkTransportManager.RabbitMQClient
             // settings file still leaves every appSettings key loaded, but a failure in the first
             // file means the settings file is never read.
             Dictionary<string, string> config = new Dictionary<string, string>();
+            XmlTextReader reader = null;
             try
             {
                 // log4net takes its own configuration from the same file, so logging is set up
@@ -232,15 +233,16 @@ namespace CompactFrameworkTransportManager.RabbitMQClient
                 log4net.Config.XmlConfigurator.Configure(new FileInfo(GlobalInfo.appConfigFile));
                 
                 // First Open the Transport Manager File to read the Settings
-                XmlTextReader reader = new XmlTextReader(GlobalInfo.appConfigFile);
+                reader = new XmlTextReader(GlobalInfo.appConfigFile);
                 // A null XmlResolver stops the reader from resolving external resources such as
                 // DTDs while reading.
                 reader.XmlResolver = null;
                 while (reader.Read())
                 {
-                    // Every element named "add" anywhere in the file is taken, not only those
-                    // inside appSettings; when a key repeats, the last value read wins.
-                    if (reader.Name == "add")
+                    // Every element named "add" with a key anywhere in the file is taken, not only
+                    // those inside appSettings; when a key repeats, the last value read wins. An
+                    // "add" of another kind, or an end tag, holds no key and is passed over.
+                    if (reader.Name == "add" && reader.GetAttribute("key") != null)
                     {
                         if (config.ContainsKey(reader.GetAttribute("key")))
                         {
@@ -291,6 +293,11 @@ namespace CompactFrameworkTransportManager.RabbitMQClient
             catch (System.Exception e)
             {
                 log.Write(MessageHeader.ERROR, e.Message);
+            }
+            finally
+            {
+                // Closes whichever file was being read when an exception stopped the read.
+                if (reader != null) reader.Close();
             }
             return config;
         }

@@ -411,6 +411,13 @@ namespace CompactFrameworkTransportManager.RabbitMQClient
                         log.Write(MessageHeader.ERROR, e.Message);
                     }
                 }
+                // A utility still running after the wait is stopped, so it holds no file in the
+                // temp folder.
+                if (!p.HasExited)
+                {
+                    p.Kill();
+                }
+                p.Close();
                 // Deleted whether or not a manifest was read, so no extracted content is left for
                 // the next package.
                 Directory.Delete(GlobalInfo.wirelessTempFolder, true);

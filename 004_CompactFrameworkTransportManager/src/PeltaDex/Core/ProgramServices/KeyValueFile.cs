@@ -121,6 +121,7 @@ namespace PeltaDex.Core.ProgramServices {
                         valueString = (string)data[keyString];
                         streamWriter.WriteLine(keyString + "=" + valueString);
                     }
+                    goodSaveFlag = true;
                 }
             }
             catch (Exception)
