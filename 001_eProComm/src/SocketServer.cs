@@ -171,10 +171,6 @@ namespace eProComm
                                                     canWriter.Write(message);
                                                     canWriter.Write("\n");
                                                 }
-                                            }
-
-                                            lock (canStringList)
-                                            {
                                                 canStringList.Add(message);
                                             }
                                         }
@@ -276,10 +272,6 @@ namespace eProComm
                                                 gpsWriter.Write(message);
                                                 gpsWriter.Write("\n");
                                             }
-                                        }
-
-                                        lock (gpsStringList)
-                                        {
                                             gpsStringList.Add(message);
                                         }
 
