@@ -13,6 +13,11 @@ using Xunit;
 
 namespace Tests
 {
+    /// <summary>
+    /// In the transport manager tests' collection: the timestamp test runs a message loop in this process, as
+    /// DebugWindowTests does, and a loop started while the other one ends never ticks.
+    /// </summary>
+    [Collection("TransportManager")]
     public class ServiceTests
     {
         static AutoConnection Connection()
