@@ -169,7 +169,7 @@ namespace eProComm
             this.btnMessage.TabIndex = 0;
             this.btnMessage.Text = "Show MSG";
             this.btnMessage.TextAlign = System.Windows.Forms.HorizontalAlignment.Center;
-            this.btnMessage.MouseUp += new System.Windows.Forms.MouseEventHandler(this.btnMessage__MouseUp);
+            this.btnMessage.MouseUp += new System.Windows.Forms.MouseEventHandler(this.btnMessage_MouseUp);
             // 
             // btnClear
             // 
@@ -188,7 +188,7 @@ namespace eProComm
             this.btnClear.TabIndex = 1;
             this.btnClear.Text = "Clear";
             this.btnClear.TextAlign = System.Windows.Forms.HorizontalAlignment.Center;
-            this.btnClear.MouseUp += new System.Windows.Forms.MouseEventHandler(this.btnClear__MouseUp);
+            this.btnClear.MouseUp += new System.Windows.Forms.MouseEventHandler(this.btnClear_MouseUp);
             // 
             // btnScroll
             // 
@@ -226,7 +226,7 @@ namespace eProComm
             this.btnPlayPause.TabIndex = 3;
             this.btnPlayPause.Text = "Pause";
             this.btnPlayPause.TextAlign = System.Windows.Forms.HorizontalAlignment.Center;
-            this.btnPlayPause.MouseUp += new System.Windows.Forms.MouseEventHandler(this.btnPlayPause__MouseUp);
+            this.btnPlayPause.MouseUp += new System.Windows.Forms.MouseEventHandler(this.btnPlayPause_MouseUp);
             // 
             // btnSend
             // 
@@ -245,7 +245,7 @@ namespace eProComm
             this.btnSend.TabIndex = 9;
             this.btnSend.Text = "Send";
             this.btnSend.TextAlign = System.Windows.Forms.HorizontalAlignment.Center;
-            this.btnSend.MouseUp += new System.Windows.Forms.MouseEventHandler(this.btnSend__MouseUp);
+            this.btnSend.MouseUp += new System.Windows.Forms.MouseEventHandler(this.btnSend_MouseUp);
             // 
             // labelRepeat
             // 
@@ -324,7 +324,7 @@ namespace eProComm
 
         }
 
-        private void btnPlayPause__MouseUp(object sender, MouseEventArgs e)
+        private void btnPlayPause_MouseUp(object sender, MouseEventArgs e)
         {
             paused = !paused;
 
@@ -345,12 +345,12 @@ namespace eProComm
         /// <summary>
         /// Removes only the displayed rows; the shared list is emptied by the timer tick.
         /// </summary>
-        private void btnClear__MouseUp(object sender, MouseEventArgs e)
+        private void btnClear_MouseUp(object sender, MouseEventArgs e)
         {
             listBoxCAN.Items.Clear();
         }
 
-        private void btnMessage__MouseUp(object sender, MouseEventArgs e)
+        private void btnMessage_MouseUp(object sender, MouseEventArgs e)
         {
             message = !message;
 
@@ -369,7 +369,7 @@ namespace eProComm
         /// <summary>
         /// The same button starts a send and stops a repeating one, depending on sending.
         /// </summary>
-        private void btnSend__MouseUp(object sender, MouseEventArgs e)
+        private void btnSend_MouseUp(object sender, MouseEventArgs e)
         {
             if (sending)
             {

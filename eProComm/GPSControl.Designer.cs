@@ -32,7 +32,7 @@ namespace eProComm
             this.listBoxGPS = new System.Windows.Forms.ListBox();
             this.updateTimer = new System.Windows.Forms.Timer(this.components);
             this.btnClear = new Raven.Controls.ButtonEx();
-            this.btnTracking = new Raven.Controls.ButtonEx();
+            this.btnScroll = new Raven.Controls.ButtonEx();
             this.btnPlayPause = new Raven.Controls.ButtonEx();
             this.SuspendLayout();
             // 
@@ -72,23 +72,23 @@ namespace eProComm
             this.btnClear.TextAlign = System.Windows.Forms.HorizontalAlignment.Center;
             this.btnClear.MouseUp += new System.Windows.Forms.MouseEventHandler(this.btnClear_MouseUp);
             // 
-            // btnTracking
+            // btnScroll
             // 
-            this.btnTracking.BackColor = System.Drawing.Color.FromArgb(((int)(((byte)(128)))), ((int)(((byte)(192)))), ((int)(((byte)(255)))));
-            this.btnTracking.BkgndImage = null;
-            this.btnTracking.BorderSize = ((uint)(1u));
-            this.btnTracking.Font = new System.Drawing.Font("Arial", 16F, System.Drawing.FontStyle.Regular);
-            this.btnTracking.ForeColor = System.Drawing.Color.Black;
-            this.btnTracking.HighlightOnClick = true;
-            this.btnTracking.IconImage = null;
-            this.btnTracking.Location = new System.Drawing.Point(126, 347);
-            this.btnTracking.Name = "btnTracking";
-            this.btnTracking.PressedImage = null;
-            this.btnTracking.Size = new System.Drawing.Size(122, 64);
-            this.btnTracking.TabIndex = 21;
-            this.btnTracking.Text = "Scroll ON";
-            this.btnTracking.TextAlign = System.Windows.Forms.HorizontalAlignment.Center;
-            this.btnTracking.MouseUp += new System.Windows.Forms.MouseEventHandler(this.btnScroll_MouseUp);
+            this.btnScroll.BackColor = System.Drawing.Color.FromArgb(((int)(((byte)(128)))), ((int)(((byte)(192)))), ((int)(((byte)(255)))));
+            this.btnScroll.BkgndImage = null;
+            this.btnScroll.BorderSize = ((uint)(1u));
+            this.btnScroll.Font = new System.Drawing.Font("Arial", 16F, System.Drawing.FontStyle.Regular);
+            this.btnScroll.ForeColor = System.Drawing.Color.Black;
+            this.btnScroll.HighlightOnClick = true;
+            this.btnScroll.IconImage = null;
+            this.btnScroll.Location = new System.Drawing.Point(126, 347);
+            this.btnScroll.Name = "btnScroll";
+            this.btnScroll.PressedImage = null;
+            this.btnScroll.Size = new System.Drawing.Size(122, 64);
+            this.btnScroll.TabIndex = 21;
+            this.btnScroll.Text = "Scroll ON";
+            this.btnScroll.TextAlign = System.Windows.Forms.HorizontalAlignment.Center;
+            this.btnScroll.MouseUp += new System.Windows.Forms.MouseEventHandler(this.btnScroll_MouseUp);
             // 
             // btnPlayPause
             // 
@@ -114,7 +114,7 @@ namespace eProComm
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Dpi;
             this.BackColor = System.Drawing.Color.Black;
             this.Controls.Add(this.btnClear);
-            this.Controls.Add(this.btnTracking);
+            this.Controls.Add(this.btnScroll);
             this.Controls.Add(this.btnPlayPause);
             this.Controls.Add(this.listBoxGPS);
             this.Name = "GPSControl";
@@ -127,7 +127,7 @@ namespace eProComm
 
         public System.Windows.Forms.ListBox listBoxGPS;
         private Raven.Controls.ButtonEx btnClear;
-        private Raven.Controls.ButtonEx btnTracking;
+        private Raven.Controls.ButtonEx btnScroll;
         private Raven.Controls.ButtonEx btnPlayPause;
         private System.Windows.Forms.Timer updateTimer;
     }

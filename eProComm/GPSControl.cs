@@ -41,9 +41,9 @@ namespace eProComm
             scroll = !scroll;
 
             if (scroll)
-                btnTracking.Text = "Scroll ON";
+                btnScroll.Text = "Scroll ON";
             else
-                btnTracking.Text = "Scroll OFF";
+                btnScroll.Text = "Scroll OFF";
         }
 
         private void btnClear_MouseUp(object sender, MouseEventArgs e)

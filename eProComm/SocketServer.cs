@@ -338,7 +338,7 @@ namespace eProComm
                         // Layout: length 14 at index 0, the ID most significant byte first at 1 to
                         // 4, the body at 5 to 12 and the checksum at 13, matching how the listener
                         // parses.
-                        byte[] data = new byte[14];
+                        byte[] data = new byte[CAN_PACKET_SIZE];
 
                         // push the message length
                         data[0] = 0x0e;
@@ -364,14 +364,14 @@ namespace eProComm
                         // Same rule as the listener: 3 plus bytes 0 through 12, wrapping at 256.
                         for (int x = 0; x < data[0] - 1; x++)
                         {
-                            checksum += (Byte)data[x];
+                            checksum += data[x];
                         }
                         data[13] = checksum;
 
                         // attempt the message transmission
                         try
                         {
-                            stream.Write(data, 0, 14);
+                            stream.Write(data, 0, CAN_PACKET_SIZE);
                         }
                         catch
                         {

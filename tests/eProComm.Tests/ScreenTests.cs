@@ -47,7 +47,7 @@ namespace eProComm.Tests
                 Thread.Sleep(800);
                 Assert.Equal(2, app.Lines(list).Count);
                 app.Press(pause);
-                ButtonEx scroll = App.Field<ButtonEx>(gps, "btnTracking");
+                ButtonEx scroll = App.Field<ButtonEx>(gps, "btnScroll");
                 app.Press(scroll);
                 Assert.Equal("Scroll OFF", app.Ui(() => scroll.Text));
                 app.Press(scroll);
