@@ -1,117 +1,115 @@
 /*
- * Sets up an echo service. A declaration helper, once handed a model by its connection, declares a
- * durable fanout exchange and a durable queue bound to it. The factory builds separate publishing
- * and subscribing connections from one set of broker settings, requests the declaration on the
- * publishing one, and joins a PublishingAgent and a SubscriptionAgent into an EchoService.
+ * Echoes frames back to the broker: any non-echo frame that arrives on the subscription is wrapped
+ * in a FrameEcho and queued on the publisher, and each frame the publisher reports as sent is
+ * passed to the caller's handler. The constructor takes over the single sent and received handlers
+ * of both agents, so the agents should not be shared with another service, and nothing moves until
+ * StartEchoing starts them.
  */
 using System;
-using System.Collections.Generic;
-using SlingShot.HighAvailabilityMessaging.Utilities;
-using RabbitMQ.Client;
-using SlingShot.HighAvailabilityMessaging.Agents;
 using SlingShot.HighAvailabilityMessaging.MessagingTypes;
+using SlingShot.HighAvailabilityMessaging.Agents;
 
 namespace SlingShot.HighAvailabilityMessaging.Services
 {
-    public class EchoServiceMQRequisites
-    {
-        #region MemberVariables
+	/// <summary>
+	/// This module contains message related services that clients can use them
+	/// </summary>
+	public class EchoService
+	{
+		private OnEchoSentDelegate echoSentHandler;
+		private PublishingAgent publisher;
+		private SubscriptionAgent subscription;
 
-        private String exchangeName;
-        private String queueName;
-        private AutoConnection autoConnection;
+		/// <summary>
+		/// This constructor create an EchoService
+		/// </summary>
+		/// <param name="publisher">This publisher that the service use to publish EchoMessages</param>
+		/// <param name="subscription">The subscription that the service use to listen to incoming messages</param>
+		/// <param name="echoSentHandler">OnEchoSentDelegate that handles EchoMessages sent out</param>
+		public EchoService(PublishingAgent publisher, SubscriptionAgent subscription, OnEchoSentDelegate echoSentHandler)
+		{
+			this.publisher = publisher;
+			// Assigns rather than adds, replacing any FrameSentHandler the agent already had.
+			this.publisher.FrameSentHandler = new PublishingAgent.OnFrameSentDelegate(OnEchoFrameSent);
+			this.subscription = subscription;
+			this.subscription.FrameReceivedHandler = new SubscriptionAgent.OnFrameReceivedDelegate(OnFrameReceieved);
+			this.echoSentHandler = echoSentHandler;
+		}
 
-        #endregion
+		/// <summary>
+		/// This delegate that points to the method which handled the EchoMessages the service sent out
+		/// </summary>
+		public OnEchoSentDelegate EchoSentHandler
+		{
+			get
+			{
+				return this.echoSentHandler;
+			}
+		}
 
-        public EchoServiceMQRequisites(AutoConnection autoConnection, String exchangeName, String queueName)
-        {
-            this.exchangeName = exchangeName;
-            this.queueName = queueName;
+		/// <summary>
+		/// The MessagePublishingAgent that echo service using
+		/// </summary>
+		public PublishingAgent Publisher
+		{
+			get
+			{
+				return this.publisher;
+			}
+		}
 
-            this.autoConnection = autoConnection;
-            // Assigns the connection's model callback, replacing any earlier one, so
-            // IssueDeclaration receives the model this connection supplies.
-            this.autoConnection.ModelCallbackHandler = new AutoConnection.ModelCallbackDelegate(IssueDeclaration);
-        }
+		/// <summary>
+		/// The MessageSubscriptionAgent that echo service using
+		/// </summary>
+		public SubscriptionAgent Subscription
+		{
+			get
+			{
+				return this.subscription;
+			}
+		}
 
-        #region Properties
+		/// <summary>
+		/// When publisher send out a FrameEcho, casting Frame to FrameEcho and pass it to what user
+		/// set SentHandler to
+		/// </summary>
+		/// <param name="echoFrame">The echo frame sent out</param>
+		/// <param name="route">The route this echo is sent to</param>
+		private void OnEchoFrameSent(Frame echoFrame, string route)
+		{
+			// echoSentHandler must not be null, and a sent frame that is not a FrameEcho reaches
+			// it as null because of the as cast.
+			echoSentHandler(this,(echoFrame as FrameEcho));			
+		}
 
-        public String ExchangeName
-        {
-            get { return exchangeName; }
-        }
+		private void OnFrameReceieved(Frame frame,string replyTo)
+		{
+			//Avoid endless echoing
+			if (frame.Type != FrameType.Echo)
+			{
+				FrameEcho echoFrame = new FrameEcho(frame);
+				// Only queued here; sending is left to the publisher, which must have been started
+				// by StartEchoing.
+				publisher.AddToOutbox(echoFrame);
+			}
+		}
 
-        public String QueueName
-        {
-            get { return queueName; }
-        }
+		/// <summary>
+		/// Start the Echo Service
+		/// </summary>
+		public void StartEchoing()
+		{
+			// Both agents are started together, and received frames are only queued, so the
+			// publisher has to be running for any echo to go out.
+			publisher.StartPublishing();
+			subscription.StartSubscription();
+		}
 
-        public AutoConnection AutoConnection
-        {
-            get { return autoConnection; }
-        }
-        #endregion
-
-        #region HandySharpMethods
-        private void IssueDeclaration(AutoConnection sender, IModel model)
-        {
-            // Durable fanout exchange; a fanout ignores routing keys, so the empty key in the bind
-            // still delivers every published message to the queue.
-            model.ExchangeDeclare(
-            exchangeName,
-            ExchangeType.Fanout,
-            true);
-
-            // The queue is durable, not exclusive and not auto-deleted, and has no extra
-            // arguments.
-            model.QueueDeclare(queueName, true, false, false, new Dictionary<string, object>());
-            model.QueueBind(queueName, exchangeName, "");
-
-        }
-        #endregion
-
-        #region PublicInterface
-        public void Declare()
-        {
-            autoConnection.Utilize();
-        }
-        #endregion
-    }
-
-    public static class EchoServiceFactory
-    {
-        public static EchoService Create(String brokerHostName,
-                                         String brokerUserName,
-                                         String brokerPassword,
-                                         Int32 brokerPort,
-                                         String exchangeName,
-                                         String queueName,
-                                         Int32 maxConnectionAttemps,
-                                         Int32 reconnectDelay,
-                                         SlingShot.HighAvailabilityMessaging.Services.EchoService.OnEchoSentDelegate echoSentHandler)
-        {
-            // Only host, user name, password and port are set; other connection settings keep the
-            // ConnectionFactory defaults.
-            ConnectionFactory connectionFactory = new ConnectionFactory();
-            connectionFactory.HostName = brokerHostName;
-            connectionFactory.UserName = brokerUserName;
-            connectionFactory.Password = brokerPassword;
-            connectionFactory.Port = brokerPort;
-
-            // Both connections come from the same factory, keeping publishing and subscribing on
-            // separate connections with the same retry limits.
-            AutoConnection publishingConnection = new AutoConnection(connectionFactory, maxConnectionAttemps, reconnectDelay);
-            AutoConnection subscriptionConnection = new AutoConnection(connectionFactory, maxConnectionAttemps, reconnectDelay);
-
-            // The declaration goes through MonitorServiceMQRequisites on the publishing connection
-            // before either agent is created.
-            MonitorServiceMQRequisites echoServiceRequisites = new MonitorServiceMQRequisites(publishingConnection, exchangeName, queueName);
-            echoServiceRequisites.Declare();
-
-            PublishingAgent publisher = new PublishingAgent(publishingConnection, exchangeName, queueName);
-            SubscriptionAgent subscriber = new SubscriptionAgent(subscriptionConnection, queueName);
-
-            return new EchoService(publisher, subscriber, echoSentHandler);
-        }
-    }
+		/// <summary>
+		/// User defined delegate
+		/// </summary>
+		/// <param name="sender">The sender of the echo frame</param>
+		/// <param name="echoSent">The sent EchoFrame</param>
+		public delegate void OnEchoSentDelegate(EchoService sender, FrameEcho echoSent);
+	}
 }

@@ -269,11 +269,10 @@ namespace SlingShot.HighAvailabilityMessaging.Services
             using(FileStream fileStream = System.IO.File.OpenRead(filePath))
             {
 			    // Creates the initial hash value
-			    hash = (UInt32)seed ^ (UInt32)fileStream.Length;
+			    hash = seed ^ (UInt32)fileStream.Length;
 
                 Int32 numberOfBytesToRead = 4;
                 UInt32 multiplicationConstant = 0x5bd1e995;
-                UInt32 m = 0x5bd1e995;
                 Int32 shift = 24;
 
 			    Int64 fileLength = fileStream.Length;
@@ -316,18 +315,18 @@ namespace SlingShot.HighAvailabilityMessaging.Services
                         {
                             // BitConverter reads in machine byte order, so the value depends on
                             // the platform's endianness.
-                            UInt32 mmh_k = BitConverter.ToUInt32(bytesRead, 0);
-                            mmh_k *= m;
-                            mmh_k ^= mmh_k >> shift;
-                            mmh_k *= m;
+                            UInt32 block = BitConverter.ToUInt32(bytesRead, 0);
+                            block *= multiplicationConstant;
+                            block ^= block >> shift;
+                            block *= multiplicationConstant;
 
-                            hash *= m;
-                            hash ^= mmh_k;
+                            hash *= multiplicationConstant;
+                            hash ^= block;
                         }
 
                         // Shifting the hash value to mix bits
                         hash ^= hash >> 13;
-                        hash *= m;
+                        hash *= multiplicationConstant;
                         hash ^= hash >> 15;
 
                         // Moving on with 4 bytes
