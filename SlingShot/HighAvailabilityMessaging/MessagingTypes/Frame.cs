@@ -13,9 +13,7 @@ namespace SlingShot.HighAvailabilityMessaging.MessagingTypes
 
         public override string ToString()
         {
-            var assemblyInfo = string.Format("Frame Base Class!");
-
-            return assemblyInfo;
+            return "Frame Base Class!";
         }
     }
 }

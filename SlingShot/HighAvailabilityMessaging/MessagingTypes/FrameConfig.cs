@@ -23,9 +23,7 @@ namespace SlingShot.HighAvailabilityMessaging.MessagingTypes
 
         public override string ToString()
         {
-            var assemblyInfo = string.Format("Frame.Type: {0}, Config: {1}", Type.ToString(), Config);
-
-            return assemblyInfo;
+            return string.Format("Frame.Type: {0}, Config: {1}", Type.ToString(), Config);
         }
 
         /// <summary>

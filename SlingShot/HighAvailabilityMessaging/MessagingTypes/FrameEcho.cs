@@ -23,10 +23,8 @@ namespace SlingShot.HighAvailabilityMessaging.MessagingTypes
 
         public override string ToString()
         {
-            var assemblyInfo = string.Format("FrameType: {0}, EchoedFrame: {1}", Type.ToString(),
+            return string.Format("FrameType: {0}, EchoedFrame: {1}", Type.ToString(),
                 EchoedFrame.ToString());
-
-            return assemblyInfo;
         }
 
         public Frame EchoedFrame { get; private set; }

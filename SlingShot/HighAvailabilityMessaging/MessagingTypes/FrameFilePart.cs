@@ -30,11 +30,9 @@ namespace SlingShot.HighAvailabilityMessaging.MessagingTypes
         /// </summary>
         public override string ToString()
         {
-            var assemblyInfo = string.Format(
+            return string.Format(
                 "Frame.Type: {0}, TransferId: {1}, Offset: {2}, FileName: {3}, FileSize: {4}, FileCheckSum: {5}",
                 Type.ToString(), TransferId, Offset, FileName, FileSize, CheckSum);
-
-            return assemblyInfo;
         }
 
         public Guid TransferId { get; private set; }

@@ -25,12 +25,9 @@ namespace SlingShot.HighAvailabilityMessaging.MessagingTypes
 
         public override string ToString()
         {
-            var assemblyInfo = base.ToString();
             // Sender is appended after the shared fields, so log lines for all status frames begin
             // with the same prefix.
-            assemblyInfo = string.Format("{0}, Sender: {1}", assemblyInfo, Sender);
-
-            return assemblyInfo;
+            return string.Format("{0}, Sender: {1}", base.ToString(), Sender);
         }
     }
 }

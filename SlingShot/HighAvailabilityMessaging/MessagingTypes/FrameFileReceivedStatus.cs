@@ -27,12 +27,9 @@ namespace SlingShot.HighAvailabilityMessaging.MessagingTypes
 
         public override string ToString()
         {
-            var assemblyInfo = base.ToString();
             // Received size comes before sender; for example, a report of 4096 bytes out of 10000
             // ends with "FileSize: 10000, StatusMessage: ..., ReceivedSize: 4096, Sender: ...".
-            assemblyInfo = string.Format("{0}, ReceivedSize: {1}, Sender: {2}", assemblyInfo, ReceivedSize, Sender);
-
-            return assemblyInfo;
+            return string.Format("{0}, ReceivedSize: {1}, Sender: {2}", base.ToString(), ReceivedSize, Sender);
         }
     }
 }

@@ -28,10 +28,7 @@ namespace SlingShot.HighAvailabilityMessaging.MessagingTypes
 
         public override string ToString()
         {
-            var assemblyInfo = base.ToString();
-            assemblyInfo = string.Format("{0}, Destination: {1}", assemblyInfo, Destination);
-
-            return assemblyInfo;
+            return string.Format("{0}, Destination: {1}", base.ToString(), Destination);
         }
     }
 }

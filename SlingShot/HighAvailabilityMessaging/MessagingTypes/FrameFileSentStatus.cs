@@ -28,10 +28,7 @@ namespace SlingShot.HighAvailabilityMessaging.MessagingTypes
 
         public override string ToString()
         {
-            var assemblyInfo = base.ToString();
-            assemblyInfo = string.Format("{0}, SentSize: {1}, Destination: {2}", assemblyInfo, SentSize, Destination);
-
-            return assemblyInfo;
+            return string.Format("{0}, SentSize: {1}, Destination: {2}", base.ToString(), SentSize, Destination);
         }
     }
 }

@@ -34,11 +34,9 @@ namespace SlingShot.HighAvailabilityMessaging.MessagingTypes
 
         public override string ToString()
         {
-            var assemblyInfo = string.Format(
+            return string.Format(
                 "FrameType: {0}, TransferId: {1}, FileName: {2}, FileSize: {3}, StatusMessage: {4}", Type.ToString(),
                 TransferId, FileName, FileSize, StatusMessage);
-
-            return assemblyInfo;
         }
     }
 }

@@ -16,9 +16,7 @@ namespace SlingShot.HighAvailabilityMessaging.MessagingTypes
 
         public override string ToString()
         {
-            var assemblyInfo = string.Format("FrameType: {0}", Type.ToString());
-
-            return assemblyInfo;
+            return string.Format("FrameType: {0}", Type.ToString());
         }
     }
 }

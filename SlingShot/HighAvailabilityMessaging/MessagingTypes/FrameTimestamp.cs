@@ -17,9 +17,7 @@ namespace SlingShot.HighAvailabilityMessaging.MessagingTypes
 
         public override string ToString()
         {
-            var assemblyInfo = string.Format("Frame.Timestamp: {0}", TimeStamp);
-
-            return assemblyInfo;
+            return string.Format("Frame.Timestamp: {0}", TimeStamp);
         }
 
         public DateTime TimeStamp { get; set; }

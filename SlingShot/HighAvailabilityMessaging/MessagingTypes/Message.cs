@@ -51,9 +51,7 @@ namespace SlingShot.HighAvailabilityMessaging.MessagingTypes
         public override string ToString()
         {
             // Immediate is not part of the log text.
-            var assemblyInfo = string.Format("Frame: {0}, Destination: {1}", frame, destination);
-
-            return assemblyInfo;
+            return string.Format("Frame: {0}, Destination: {1}", frame, destination);
         }
     }
 }
