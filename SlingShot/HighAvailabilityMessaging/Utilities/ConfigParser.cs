@@ -38,8 +38,7 @@ namespace SlingShot.HighAvailabilityMessaging.Utilities
         {
             get
             {
-                string result = GetConfigValue("DropBoxDir");
-                return result;
+                return GetConfigValue("DropBoxDir");
             }
         }
 
@@ -47,8 +46,7 @@ namespace SlingShot.HighAvailabilityMessaging.Utilities
         {
             get
             {
-                string result = GetConfigValue("ExchangeName");
-                return result;
+                return GetConfigValue("ExchangeName");
             }
         }
 
@@ -56,8 +54,7 @@ namespace SlingShot.HighAvailabilityMessaging.Utilities
         {
             get
             {
-                string result = GetConfigValue("DeviceName");
-                return result;
+                return GetConfigValue("DeviceName");
             }
         }
 
@@ -65,8 +62,7 @@ namespace SlingShot.HighAvailabilityMessaging.Utilities
         {
             get
             {
-                string result = GetConfigValue("BrokerHostName");
-                return result;
+                return GetConfigValue("BrokerHostName");
             }
         }
 
@@ -77,8 +73,7 @@ namespace SlingShot.HighAvailabilityMessaging.Utilities
                 // Convert.ToInt32 returns 0 for a null value and throws FormatException or
                 // OverflowException for text that is not a 32-bit integer. For example, "5672"
                 // gives 5672 and "abc" throws.
-                int result = Convert.ToInt32(GetConfigValue("BrokerHostPort"));
-                return result;
+                return Convert.ToInt32(GetConfigValue("BrokerHostPort"));
             }
         }
 
@@ -86,8 +81,7 @@ namespace SlingShot.HighAvailabilityMessaging.Utilities
         {
             get
             {
-                string result = GetConfigValue("BrokerUsername");
-                return result;
+                return GetConfigValue("BrokerUsername");
             }
         }
 
@@ -95,8 +89,7 @@ namespace SlingShot.HighAvailabilityMessaging.Utilities
         {
             get
             {
-                string result = GetConfigValue("BrokerPassword");
-                return result;
+                return GetConfigValue("BrokerPassword");
             }
         }
 
@@ -104,8 +97,7 @@ namespace SlingShot.HighAvailabilityMessaging.Utilities
         {
             get
             {
-                int result = Convert.ToInt32(GetConfigValue("FilePartSize"));
-                return result;
+                return Convert.ToInt32(GetConfigValue("FilePartSize"));
             }
         }
 
@@ -117,8 +109,7 @@ namespace SlingShot.HighAvailabilityMessaging.Utilities
                 // Splits on commas only, without trimming or dropping empty entries: "a,b" gives
                 // ["a","b"], "a, b" gives ["a"," b"], and an empty value gives a list holding one
                 // empty string.
-                List<string> result = new List<string>(destinations.Split(','));
-                return result;
+                return new List<string>(destinations.Split(','));
             }
         }
 
@@ -126,8 +117,7 @@ namespace SlingShot.HighAvailabilityMessaging.Utilities
         {
             get
             {
-                int result = Convert.ToInt32(GetConfigValue("MaxConnectionAttempts"));
-                return result;
+                return Convert.ToInt32(GetConfigValue("MaxConnectionAttempts"));
             }
         }
 
@@ -135,8 +125,7 @@ namespace SlingShot.HighAvailabilityMessaging.Utilities
         {
             get
             {
-                int result = Convert.ToInt32(GetConfigValue("ReconnectDelay"));
-                return result;
+                return Convert.ToInt32(GetConfigValue("ReconnectDelay"));
             }
         }
 
@@ -144,8 +133,7 @@ namespace SlingShot.HighAvailabilityMessaging.Utilities
         {
             get
             {
-                string result = GetConfigValue("MonitoringExchange");
-                return result;
+                return GetConfigValue("MonitoringExchange");
             }
         }
 
@@ -155,9 +143,7 @@ namespace SlingShot.HighAvailabilityMessaging.Utilities
             {
                 try
                 {
-                    int result =
-                        Convert.ToInt32(GetConfigValue("MessageCheckInterval"));
-                    return result;
+                    return Convert.ToInt32(GetConfigValue("MessageCheckInterval"));
                 }
                 catch (ConfigKeyNotFound)
                 {
@@ -181,8 +167,7 @@ namespace SlingShot.HighAvailabilityMessaging.Utilities
             {
                 // A null keyName makes the indexer throw ArgumentNullException, which the catch
                 // below does not turn into ConfigKeyNotFound.
-                string result = config[keyName];
-                return result;
+                return config[keyName];
             }
             catch (KeyNotFoundException)
             {
