@@ -188,14 +188,11 @@ namespace SlingShot.HighAvailabilityMessaging.Agents
 
 		private Message TakeFromOutbox()
 		{
-			Message message = null;
-
 			lock(outbox)
 			{
 				if (outbox.Count > 0)
 				{					
-					message = outbox.Dequeue() as Message;
-					return message;
+					return outbox.Dequeue() as Message;
 				}
 			}
 			

@@ -33,7 +33,7 @@ namespace SlingShot.HighAvailabilityMessaging.Agents
 		private int messageCheckInterval;
 		private ManualResetEvent m_quitEvent = new ManualResetEvent(false);
 
-		#region Constructors for ConsumerAgent
+		#region Constructors for SubscriptionAgent
 
 		public SubscriptionAgent(AutoConnection autoConnection, string queueName)
 		{    
@@ -56,7 +56,7 @@ namespace SlingShot.HighAvailabilityMessaging.Agents
 
 		#endregion
 
-		#region Public Properties for ConsumerAgent
+		#region Public Properties for SubscriptionAgent
 
 		public AutoConnection AutoConnection
 		{
@@ -148,7 +148,7 @@ namespace SlingShot.HighAvailabilityMessaging.Agents
 
 		#endregion
 
-		#region Helper Methods for ConsumerAgent
+		#region Helper Methods for SubscriptionAgent
 
 		private void ConsumeMessages(AutoConnection sender, IModel channel)
 		{
@@ -284,7 +284,7 @@ namespace SlingShot.HighAvailabilityMessaging.Agents
 
 		#endregion
 
-		#region Public Functions for ConsumerAgent
+		#region Public Functions for SubscriptionAgent
 
 		private void Subscribe()
 		{
