@@ -12,7 +12,7 @@ work=$(mkdir -p "${1:-$top/run/transport-manager}" && cd "${1:-$top/run/transpor
 port=${REGISTRATION_PORT:-8090}
 bin=bin/Debug/net48
 
-for project in 004_CompactFrameworkTransportManager/src/TransportManager.csproj examples/Central/Central.csproj \
+for project in TransportManager/TransportManager.csproj examples/Central/Central.csproj \
                stubs/RegistrationServer/RegistrationServer.csproj stubs/PackageUtility/PackageUtility.csproj \
                stubs/FieldConsole/FieldConsole.csproj; do
   dotnet build -v q -nologo "$top/$project" > /dev/null
@@ -47,7 +47,7 @@ cp "$top/stubs/PackageUtility/$bin/PackageUtility.exe" /temp/Wireless/PackageUti
 cp "$top/stubs/PackageUtility/$bin/PackageUtility.exe" 'c:\temp\Wireless\PackageUtility.exe'
 mkdir -p 'c:\temp\MailBox\Outbox' 'c:\temp\MailBox\Outbox\Active' 'c:\temp\MailBox\Inbox' 'c:\temp\MailBox\Temp'
 config='c:\temp\Wireless\TransportManager.exe.config'
-[ -f "$config" ] || cp "$top/004_CompactFrameworkTransportManager/src/CompactFrameworkTransportManager/TransportManager.exe.config" "$config"
+[ -f "$config" ] || cp "$top/TransportManager/CompactFrameworkTransportManager/TransportManager.exe.config" "$config"
 [ -z "$DEBUG_MODE" ] || sed -i "s|key=\"DebugMode\" value=\"[^\"]*\"|key=\"DebugMode\" value=\"$DEBUG_MODE\"|" "$config"
 dns='c:\temp\Wireless\WirelessDNS.xml'
 if [ ! -f "$dns" ]; then
@@ -71,4 +71,4 @@ fi
 
 run=""
 [ -n "$DISPLAY" ] || run="xvfb-run -a"
-exec $run mono "$top/004_CompactFrameworkTransportManager/src/$bin/TransportManager.exe"
+exec $run mono "$top/TransportManager/$bin/TransportManager.exe"

@@ -30,7 +30,7 @@ namespace Tests
         /// <summary>Lays out the working folder; the registration entry points at this port.</summary>
         public TransportManagerRun(int registrationPort, string deviceId = null, string debugMode = "false", string statusInterval = "300000", string partSize = "65536")
         {
-            string config = File.ReadAllText(Path.Combine(bin, "..", "..", "..", "..", "..", "004_CompactFrameworkTransportManager", "src",
+            string config = File.ReadAllText(Path.Combine(bin, "..", "..", "..", "..", "..", "TransportManager",
                 "CompactFrameworkTransportManager", "TransportManager.exe.config"));
             config = config.Replace("\"DurableFileTransfer\"", "\"" + Exchange + "\"").Replace("\"Monitoring\"", "\"" + Monitoring + "\"")
                 .Replace("\"Central\"", "\"" + Central + "\"").Replace("key=\"DebugMode\" value=\"false\"", "key=\"DebugMode\" value=\"" + debugMode + "\"")
