@@ -262,7 +262,7 @@ namespace CompactFrameworkTransportManager
             SendMessage(GlobalInfo.fieldComputer, (uint)msgTMtoFC.Registered, "");
             RabbitMQClient.FileTransfer.ThisTransfer.InitializeDFT();
             log.Write(MessageHeader.TRACE, "Sending WM_CREATE_STATUS_TEXT");
-            SendMessage(GlobalInfo .fieldComputer, (uint)msgTMtoFC.Status_Create, "");
+            SendMessage(GlobalInfo.fieldComputer, (uint)msgTMtoFC.Status_Create, "");
             statusTimer.Enabled = true;
         }
       }
@@ -307,14 +307,14 @@ namespace CompactFrameworkTransportManager
         bool queExists;
         // Opened for reading, with up to 10 pending messages of at most 1024 bytes each, which is
         // the size CustomMessage always produces. The out flag is not checked.
-        _incomingMessageQueue = new System.MessagingCE.P2PMessageQueue(true, "PmFcToTmQueue", 1024, 10,out queExists);
+        _incomingMessageQueue = new System.MessagingCE.P2PMessageQueue(true, GlobalInfo.TM_READQUE_NAME, GlobalInfo.MAX_QUE_BUFFER_SIZE, GlobalInfo.MAX_QUE_MSGS,out queExists);
         _incomingMessageQueue.DataOnQueueChanged +=
             new EventHandler(IncomingMessageQueue_DataOnQueueChanged);
 
         // These are write-only ends. Their names must match the queues the console and the package
         // manager open for reading, or SendMessage finds no readers.
-        _tmToFieldComputerQue = new System.MessagingCE.P2PMessageQueue(false, "TmPmToFcQueue", 1024, 10, out queExists);
-        _tmToPackageManagerQue = new System.MessagingCE.P2PMessageQueue(false, "TmFcToPmQueue", 1024, 10, out queExists);
+        _tmToFieldComputerQue = new System.MessagingCE.P2PMessageQueue(false, GlobalInfo.FC_READQUE_NAME, GlobalInfo.MAX_QUE_BUFFER_SIZE, GlobalInfo.MAX_QUE_MSGS, out queExists);
+        _tmToPackageManagerQue = new System.MessagingCE.P2PMessageQueue(false, GlobalInfo.PM_READQUE_NAME, GlobalInfo.MAX_QUE_BUFFER_SIZE, GlobalInfo.MAX_QUE_MSGS, out queExists);
       }
 
       /// <summary>
@@ -448,7 +448,7 @@ namespace CompactFrameworkTransportManager
             // Registration runs synchronously on the UI thread, and the sleep after it blocks that
             // thread for another half second before the next message can be handled.
             GetRegistration();
-            System.Threading.Thread.Sleep(500);
+            System.Threading.Thread.Sleep(GlobalInfo.HALF_SECOND);
             break;
           case msgFCtoTM.FCA_RequestRegistrationStatus:
             msg = String.Format("Message from Field Computer Console {0}: Registration Status Request",
@@ -478,10 +478,10 @@ namespace CompactFrameworkTransportManager
         P2PMessageQueue que;
         
         // Receivers are matched by exact, case-sensitive name. GlobalInfo.fieldComputer selects
-        // the console queue, and the literal "PackageManager" selects the package manager queue.
+        // the console queue, and GlobalInfo.WP_PACKAGE_MANAGER selects the package manager queue.
         if (String.Compare(GlobalInfo.fieldComputer, receiver) == 0)
           que = _tmToFieldComputerQue;
-        else if (String.Compare("PackageManager", receiver) == 0)
+        else if (String.Compare(GlobalInfo.WP_PACKAGE_MANAGER, receiver) == 0)
           que = _tmToPackageManagerQue;
         else
         {  
@@ -555,7 +555,7 @@ namespace CompactFrameworkTransportManager
           string errorMessage = ex.Message;
           log.Write(MessageHeader.ERROR, "ERROR: " + errorMessage);
           log.Write(MessageHeader.MESSAGE, "Sending Message: WM_REGISTER_FAILED_TM_FCA");
-          SendMessage(GlobalInfo .fieldComputer, (uint)msgTMtoFC.RegisterFailed, "");
+          SendMessage(GlobalInfo.fieldComputer, (uint)msgTMtoFC.RegisterFailed, "");
         }
         // TransferComplete is sent last on both paths, closing the RegisterInProgress message sent
         // at the start.
@@ -654,7 +654,7 @@ namespace CompactFrameworkTransportManager
       private void statusTimer_Tick(object sender, EventArgs e)
       {
         log.Write(MessageHeader.TRACE, "Sending WM_CREATE_STATUS_TEXT");
-        SendMessage(GlobalInfo .fieldComputer, (uint)msgTMtoFC.Status_Create, "");
+        SendMessage(GlobalInfo.fieldComputer, (uint)msgTMtoFC.Status_Create, "");
       }
 
       /// <summary>

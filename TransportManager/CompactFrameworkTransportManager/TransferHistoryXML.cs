@@ -213,7 +213,7 @@ namespace CompactFrameworkTransportManager {
         /// &lt;fileType /&gt; written for an empty field, has no end tag and gives an empty string.
         /// </summary>
         private string ReadNodeValue(XmlTextReader reader, string tag) {
-            string inValue = string.Empty; ;
+            string inValue = string.Empty;
             if (reader.IsEmptyElement)
                 return inValue;
             while (reader.Read()) {

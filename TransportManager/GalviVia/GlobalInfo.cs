@@ -160,9 +160,7 @@ namespace GalviVia {
         /// replaced by the current culture's date separator.
         /// </summary>
         public static string GetLocalTime() {
-            DateTime oDT = System.DateTime.Now;
-            string sDate = string.Format("{0:MM/dd/yyyy HH:mm:ss}", oDT);
-            return sDate;
+            return string.Format("{0:MM/dd/yyyy HH:mm:ss}", System.DateTime.Now);
         }
     }
 }

@@ -46,7 +46,7 @@ namespace MessageQueueCustomMessage
         public void DeSerialize()
         {
             MessageNumber = BitConverter.ToUInt32(base.MessageBytes, 0);
-            Message = Message = System.Text.Encoding.ASCII.GetString(base.MessageBytes, 4, 1020); ;
+            Message = System.Text.Encoding.ASCII.GetString(base.MessageBytes, 4, 1020);
         }
         public void Serialize()
         {

@@ -150,15 +150,15 @@ namespace RegistrationManager
                 throw new Exception("Bad registration: did not obtain all data");
             }
 
-            string nRet = tokens[0];
-            string nNewID = tokens[1];
-            string nVPN = tokens[2];
+            string registrationKey = tokens[0];
+            string newDeviceId = tokens[1];
+            string vpnPassword = tokens[2];
             
             // Only a placeholder for the VPN password is written to the log.
-            log.Write(CompactFrameworkTransportManager.MessageHeader.MESSAGE, "Returning Reg Code="+ nRet +
-                    ", Device Id="+ nNewID+", VPN Password=(hidden)");
+            log.Write(CompactFrameworkTransportManager.MessageHeader.MESSAGE, "Returning Reg Code="+ registrationKey +
+                    ", Device Id="+ newDeviceId+", VPN Password=(hidden)");
 
-            return new RegDevPair(nRet, nNewID, nVPN);
+            return new RegDevPair(registrationKey, newDeviceId, vpnPassword);
         }
 
         /// <summary>
@@ -207,7 +207,7 @@ namespace RegistrationManager
         /// The default base is the address of the third entry in WirelessDNS.siteList. It is read
         /// when a registrator is constructed, so that list needs at least three entries by then.
         /// </summary>
-        private string _sBase = CompactFrameworkTransportManager.WirelessDNS.siteList[2].address;
+        private string _sBase = CompactFrameworkTransportManager.WirelessDNS.siteList[(int)CompactFrameworkTransportManager.WirelessDNS.siteIndex.WIRELESS_FILE_TRANSFER].address;
     }
 
     /// <summary>

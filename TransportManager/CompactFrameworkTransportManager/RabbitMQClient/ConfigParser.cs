@@ -349,12 +349,12 @@ namespace CompactFrameworkTransportManager.RabbitMQClient
                     else
                     {
                         XmlNode node = doc.CreateElement("add");
-                        XmlAttribute value = doc.CreateAttribute("key");
-                        XmlAttribute setting = doc.CreateAttribute("value");
-                        value.Value = entry.Key;
-                        setting.Value = entry.Value;
+                        XmlAttribute key = doc.CreateAttribute("key");
+                        XmlAttribute value = doc.CreateAttribute("value");
+                        key.Value = entry.Key;
+                        value.Value = entry.Value;
+                        node.Attributes.Append(key);
                         node.Attributes.Append(value);
-                        node.Attributes.Append(setting);
                         configNode.AppendChild(node);
                     }
                 }
@@ -397,8 +397,7 @@ namespace CompactFrameworkTransportManager.RabbitMQClient
         {
             try
             {
-                string value = configStore[keyName];
-                return value;
+                return configStore[keyName];
             }
             catch
             {

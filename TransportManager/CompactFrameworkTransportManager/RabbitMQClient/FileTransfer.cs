@@ -233,15 +233,15 @@ namespace CompactFrameworkTransportManager.RabbitMQClient
                 if (MoveFeaturesFile(destination))
                 {
                     Program.theMainForm.SendMessage(GlobalInfo.fieldComputer, (uint)GlobalInfo.fastPkg.MSG_UPDATE_DFT_IN_OUT_FOLDERS, "");
-                    Program.theMainForm.SendMessage(GlobalInfo.fieldComputer, 55821u, "");
+                    Program.theMainForm.SendMessage(GlobalInfo.fieldComputer, GlobalInfo.WM_MACHINE_IS_REGISTERED_TM_FCA, "");
                     return;
                 }
 
                 // Only files that stay in the inbox are recorded as downloads and announced
                 // through three main-form messages, one of them addressed to PackageManager.
                 AddFileToHistory(destination, GlobalInfo.TRANSFER_DIRECTION.DOWNLOAD);
-                Program.theMainForm.SendMessage("PackageManager", 56834u, "");
-                Program.theMainForm.SendMessage(GlobalInfo.fieldComputer, 55810u, "");
+                Program.theMainForm.SendMessage(GlobalInfo.WP_PACKAGE_MANAGER, GlobalInfo.WM_RECEIVE_INBOX_TM_PM, "");
+                Program.theMainForm.SendMessage(GlobalInfo.fieldComputer, GlobalInfo.WM_RECEIVE_INBOX_TM_FCA, "");
                 Program.theMainForm.SendMessage(GlobalInfo.fieldComputer, (uint)GlobalInfo.fastPkg.MSG_UPDATE_DFT_IN_OUT_FOLDERS, "");
             }
             catch (IOException e)
@@ -383,10 +383,10 @@ namespace CompactFrameworkTransportManager.RabbitMQClient
                 {
                     Directory.CreateDirectory(GlobalInfo.wirelessTempFolder);
                 }
-                string params_ = "-manifest -overwrite=always -r -received";
+                string options = "-manifest -overwrite=always -r -received";
                 // Both paths are quoted so that spaces survive, giving arguments shaped like
                 // -manifest -overwrite=always -r -received "<package>" "<temp folder>".
-                string param = params_ + " \"" + packageName + "\" \"" + GlobalInfo.wirelessTempFolder + "\"";
+                string param = options + " \"" + packageName + "\" \"" + GlobalInfo.wirelessTempFolder + "\"";
                 string file = GlobalInfo.wirelessFolder + @"\PackageUtility.exe";
 
                 ProcessStartInfo psi = new ProcessStartInfo(file, param);
@@ -473,26 +473,26 @@ namespace CompactFrameworkTransportManager.RabbitMQClient
         private string GetFileSize(string filePath)
         {
             FileInfo fileInfo = new FileInfo(filePath);
-            float size = (float)fileInfo.Length;
+            float size = fileInfo.Length;
             string result = string.Empty;
             // Thresholds are strict, so any file up to 1024 bytes shows "1 KB". KB uses integer
             // division, so 1536 bytes gives "1 KB". MB and GB keep one decimal, so 5,242,880 bytes
             // gives "5.0 MB".
-            if (fileInfo.Length > 1073741824)
+            if (fileInfo.Length > GlobalInfo.GIGABYTE)
             {
-                result = string.Format("{0:F1} GB", size / 1073741824);
+                result = string.Format("{0:F1} GB", size / GlobalInfo.GIGABYTE);
             }
-            else if (fileInfo.Length > 1048576)
+            else if (fileInfo.Length > GlobalInfo.MEGABYTE)
             {
-                result = string.Format("{0:F1} MB", size / 1048576);
+                result = string.Format("{0:F1} MB", size / GlobalInfo.MEGABYTE);
             }
-            else if (fileInfo.Length > 1024)
+            else if (fileInfo.Length > GlobalInfo.KILOBYTE)
             {
-                result = string.Format("{0} KB", fileInfo.Length / 1024);
+                result = string.Format("{0} KB", fileInfo.Length / GlobalInfo.KILOBYTE);
             }
             else
             {
-                result = string.Format("1 KB");
+                result = "1 KB";
             }
             return result;
         }
@@ -610,10 +610,9 @@ namespace CompactFrameworkTransportManager.RabbitMQClient
 
             //create and start file reporting service
             log.Write(MessageHeader.STATUS, "create file reporting service");
-            // Casting to object forces a reference comparison that bypasses any == operator the
-            // service type might define. Services still present, because StopTransfer has not run,
-            // are reused rather than rebuilt.
-            if ((object)reporter == null)
+            // Services still present, because StopTransfer has not run, are reused rather than
+            // rebuilt.
+            if (reporter == null)
             {
                 reporter = CreateReporterService();
             }
@@ -624,7 +623,7 @@ namespace CompactFrameworkTransportManager.RabbitMQClient
 
             //create and start sender service
             log.Write(MessageHeader.STATUS, "create file sender service"); 
-            if ((object)fileSender == null)
+            if (fileSender == null)
             {
                 fileSender = CreateFileSenderService();
             }
@@ -632,7 +631,7 @@ namespace CompactFrameworkTransportManager.RabbitMQClient
 
             log.Write(MessageHeader.STATUS, "create file listener service"); 
             //create and start listern service
-            if ((object)fileListener == null)
+            if (fileListener == null)
             {
                 fileListener = CreateFileListenerService();
             }

@@ -185,7 +185,7 @@ namespace PeltaDex.Core.ProgramServices {
             valueString = GetString(keyString, defaultValue.ToString());
             try
             {
-                valueDouble = (double)Convert.ToDouble(valueString.Trim());
+                valueDouble = Convert.ToDouble(valueString.Trim());
             }
             catch (Exception)
             {
